@@ -1,0 +1,3 @@
+namespace Kalends;
+
+public enum KalendsMode { Day, Week, Month, Year, Agenda }
