@@ -63,7 +63,7 @@ public static class DiscardEdit {
         await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
         try {
             await SyncConflictResolver.ClearEditedFlagsAsync(connection, transaction, mapping, guid, server.Dictionary, cancellationToken).ConfigureAwait(false);
-            await new LocalDatabaseApplier().ApplyItemsAsync(connection, resource.Value, new[] { server }, cancellationToken, transaction, trustKnownSchema: true).ConfigureAwait(false);
+            await new LocalDatabaseApplier().ApplyItemsAsync(connection, resource.Value, new[] { server }, cancellationToken, transaction, replaceLocalEdits: true).ConfigureAwait(false);
             await using var flip = connection.CreateCommand();
             flip.Transaction = transaction;
             // Runs after the apply, so any isChanged the apply sets is also cleared. The table

@@ -312,7 +312,7 @@ public static class SoltedexSyncKit
     public static async Task VerifyBoundAccountAsync(SqliteConnection db, string server, SyncAccountInfo account, CancellationToken token = default)
     {
         SyncWorkspace bound = await SyncWorkspaceStore.LoadAsync(db, token).ConfigureAwait(false) ?? throw SyncException.WorkspaceNotBound();
-        if (bound.State == SyncWorkspaceState.NotConnected) throw SyncException.WorkspaceNotBound();
+        if (bound.State == SyncWorkspaceState.Off) throw SyncException.WorkspaceNotBound();
         // URLs are compared after normalization so trivial spelling differences of the same server
         // do not count as a different server.
         if (SyncWorkspaceStore.NormalizeServerUrl(bound.ServerUrl) != SyncWorkspaceStore.NormalizeServerUrl(server))

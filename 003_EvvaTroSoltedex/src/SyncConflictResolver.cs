@@ -170,9 +170,9 @@ UPDATE {SqliteSync.Quote(mapping.Table)}
                 await ClearEditedFlagsAsync(connection, transaction, mapping, open.EntityGuid, server, cancellationToken).ConfigureAwait(false);
                 var item = SyncItem.Decode(SyncJson.Parse(open.ServerPayload));
                 var applier = new LocalDatabaseApplier();
-                // replaceUsn lets the stored usn take the server value even when the local row
+                // replaceLocalEdits lets the stored usn take the server value even when the local row
                 // holds a different one.
-                await applier.ApplyItemsAsync(connection, resource, [item], cancellationToken, transaction, replaceUsn: true).ConfigureAwait(false);
+                await applier.ApplyItemsAsync(connection, resource, [item], cancellationToken, transaction, replaceLocalEdits: true).ConfigureAwait(false);
                 await using var update = connection.CreateCommand();
                 update.Transaction = transaction;
                 // Cleared again after applying, in case the applier marked the row as changed.

@@ -166,6 +166,8 @@ public static class WorkspaceSchema
                 cancellationToken, transaction).ConfigureAwait(false);
         }
         await ExecuteAsync(connection, "INSERT OR IGNORE INTO SYNC_WORKSPACE (id, state) VALUES (1, 0);", cancellationToken, transaction).ConfigureAwait(false);
+        await ExecuteAsync(connection, "UPDATE SYNC_WORKSPACE SET workspaceGuid = $guid WHERE id = 1 AND workspaceGuid IS NULL;",
+            cancellationToken, transaction, Guid.NewGuid().ToString()).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
     }
 
@@ -186,11 +188,12 @@ public static class WorkspaceSchema
         return names;
     }
 
-    private static async Task ExecuteAsync(SqliteConnection connection, string sql, CancellationToken cancellationToken, SqliteTransaction? transaction = null)
+    private static async Task ExecuteAsync(SqliteConnection connection, string sql, CancellationToken cancellationToken, SqliteTransaction? transaction = null, string? guid = null)
     {
         await using var command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = sql;
+        if (guid is not null) command.Parameters.AddWithValue("$guid", guid);
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
 }

@@ -1,0 +1,148 @@
+using System.Text;
+using EvvaTro.Core.Sync;
+using EvvaTro.Core.Workspace;
+using EvvaTro.Soltedex;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace EvvaTro.Tests;
+
+public class SyncTests
+{
+    internal static async Task<SqliteConnection> NewWorkspaceAsync(TempFolder temp, string name)
+    {
+        var path = temp.File(name);
+        await WorkspaceSchema.EnsureAsync(path);
+        return SoltedexSyncKit.OpenWorkspace(path);
+    }
+
+    internal static async Task<object?> ScalarAsync(SqliteConnection connection, string sql, params (string, object)[] parameters)
+    {
+        await using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value);
+        return await command.ExecuteScalarAsync();
+    }
+
+    /// <summary>Signs in, binds the empty workspace and returns its client.</summary>
+    internal static async Task<(SyncHttpClient Client, SyncAccountInfo Account)> BindAsync(StandInServer server, SqliteConnection connection,
+        string login = StandInServer.Login, string password = StandInServer.Password, ISyncTransport? transport = null)
+    {
+        var tokens = new InMemorySyncTokenStore();
+        var account = await SoltedexSyncKit.SignInAsync(server.Url, login, password, tokens);
+        await SoltedexSyncKit.BindEmptyAsync(connection, server.Url, account.Guid);
+        return (SoltedexSyncKit.CreateClient(server.Url, login, password, tokens, transport), account);
+    }
+
+    private static async Task<string> SeedCaseAsync(SyncHttpClient client, string clientGuid)
+    {
+        var guid = Guid.NewGuid().ToString();
+        var (status, _) = await client.SaveAsync(SyncResource.Case, new Dictionary<string, object?>
+        {
+            ["guid"] = guid, ["title"] = "Иванов против Петрова", ["status_num"] = 1L,
+            ["case_persons"] = new List<object?> { new Dictionary<string, object?> { ["guid"] = Guid.NewGuid().ToString(), ["person_guid"] = clientGuid, ["type_name"] = "Клиент" } },
+        }, Guid.NewGuid().ToString());
+        Assert.Equal(201, status);
+        return guid;
+    }
+
+    [Fact]
+    public async Task BoundWorkspacesPullPushAndMeetInAConflict()
+    {
+        using var temp = new TempFolder();
+        await using var server = await StandInServer.StartAsync(temp);
+        await using var a = await NewWorkspaceAsync(temp, "a.dat");
+        var (clientA, account) = await BindAsync(server, a);
+        Assert.True((await SyncWorkspaceStore.LoadAsync(a))!.IsSyncable);
+        var caseGuid = await SeedCaseAsync(clientA, account.Guid);
+
+        await SoltedexSyncKit.PullEverythingAsync(a, clientA);
+        Assert.Equal("Смирнова Анна Петровна", await ScalarAsync(a, "SELECT fullName FROM PERSON_DATA WHERE guid = $g", ("$g", account.Guid)));
+        Assert.Equal("Иванов против Петрова", await ScalarAsync(a, "SELECT title FROM CASE_DATA WHERE guid = $g", ("$g", caseGuid)));
+        Assert.Equal(account.Guid, await ScalarAsync(a, "SELECT personGuid FROM CASE_PERSON WHERE caseGuid = $g", ("$g", caseGuid)));
+        Assert.True(await SyncStateStore.AllSnapshotsDoneAsync(a, default));
+
+        // A local edit goes out and the server's revision advances.
+        var before = (await clientA.FetchItemAsync(SyncResource.Case, caseGuid))!.Usn;
+        await ScalarAsync(a, "UPDATE CASE_DATA SET title = 'Иванов против Петрова (апелляция)', isChanged = 1 WHERE guid = $g", ("$g", caseGuid));
+        var pushed = await SoltedexSyncKit.PushChangesAsync(a, clientA);
+        Assert.DoesNotContain(pushed, summary => summary.Interrupted || summary.Failed > 0);
+        var after = (await clientA.FetchItemAsync(SyncResource.Case, caseGuid))!;
+        Assert.True(after.Usn > before);
+        Assert.Equal("Иванов против Петрова (апелляция)", after.Dictionary["title"]);
+        Assert.Equal(0L, await ScalarAsync(a, "SELECT isChanged FROM CASE_DATA WHERE guid = $g", ("$g", caseGuid)));
+        Assert.Equal(0, await SoltedexSyncKit.PendingChangeCountAsync(a));
+
+        // A second workspace of another user pulls that edit.
+        await using var b = await NewWorkspaceAsync(temp, "b.dat");
+        var (clientB, _) = await BindAsync(server, b, StandInServer.OtherLogin, "secret-2");
+        await SoltedexSyncKit.PullEverythingAsync(b, clientB);
+        Assert.Equal("Иванов против Петрова (апелляция)", await ScalarAsync(b, "SELECT title FROM CASE_DATA WHERE guid = $g", ("$g", caseGuid)));
+
+        // B's edit lands first; A's edit of the older revision becomes a conflict.
+        await ScalarAsync(b, "UPDATE CASE_DATA SET description = 'Из Б', isChanged = 1 WHERE guid = $g", ("$g", caseGuid));
+        await SoltedexSyncKit.PushChangesAsync(b, clientB);
+        await ScalarAsync(a, "UPDATE CASE_DATA SET description = 'Из А', isChanged = 1 WHERE guid = $g", ("$g", caseGuid));
+        await SoltedexSyncKit.PushChangesAsync(a, clientA);
+        var conflict = Assert.Single(await SyncConflictResolver.ListOpenAsync(a));
+        Assert.Equal(caseGuid, conflict.EntityGuid);
+        Assert.Equal("Из Б", System.Text.Json.JsonDocument.Parse(conflict.ServerPayload!).RootElement.GetProperty("description").GetString());
+
+        // Taking the server's version settles it.
+        await SyncConflictResolver.ResolveAsync(a, conflict.Id, keepMine: false);
+        Assert.Equal("Из Б", await ScalarAsync(a, "SELECT description FROM CASE_DATA WHERE guid = $g", ("$g", caseGuid)));
+        Assert.Equal(0, await SyncConflictResolver.CountOpenAsync(a));
+    }
+
+    [Fact]
+    public async Task AWrongPasswordFailsAuthentication()
+    {
+        using var temp = new TempFolder();
+        await using var server = await StandInServer.StartAsync(temp);
+        var error = await Assert.ThrowsAsync<SyncException>(() =>
+            SoltedexSyncKit.SignInAsync(server.Url, StandInServer.Login, "wrong", new InMemorySyncTokenStore()));
+        Assert.Equal(SyncErrorKind.AuthenticationFailed, error.Kind);
+        Assert.Equal("неверная почта или пароль", error.Message);
+    }
+
+    /// <summary>Forwards to the stand-in but answers every save with 503 and Retry-After.</summary>
+    private sealed class UnavailableSaves : ISyncTransport
+    {
+        private readonly HttpClientSyncTransport _inner = new(null);
+        public int Saves;
+
+        public Task<SyncHttpResponse> SendAsync(SyncHttpRequest request, CancellationToken cancellationToken)
+        {
+            if (request.Method != "POST" || request.Url.AbsolutePath.EndsWith("/token")) return _inner.SendAsync(request, cancellationToken);
+            Saves++;
+            return Task.FromResult(new SyncHttpResponse
+            {
+                StatusCode = 503, Body = Encoding.UTF8.GetBytes("{\"error\":\"maintenance\"}"),
+                Headers = [new("Retry-After", "120")],
+            });
+        }
+    }
+
+    [Fact]
+    public async Task ATemporaryFailureDefersTheOperationAndStopsThePush()
+    {
+        using var temp = new TempFolder();
+        await using var server = await StandInServer.StartAsync(temp);
+        await using var a = await NewWorkspaceAsync(temp, "a.dat");
+        var transport = new UnavailableSaves();
+        var (client, _) = await BindAsync(server, a, transport: transport);
+        await ScalarAsync(a, "INSERT INTO PERSON_DATA (guid, typeNum, lastName, isChanged) VALUES ('p1', 2, 'ООО Ромашка', 1)");
+
+        var summaries = await SoltedexSyncKit.PushChangesAsync(a, client);
+        Assert.True(summaries[^1].Interrupted);
+        Assert.Equal(1, transport.Saves);
+        Assert.Equal("pending", await ScalarAsync(a, "SELECT state FROM SYNC_OUTBOX WHERE entityGuid = 'p1'"));
+        Assert.StartsWith("temporary:", (string)(await ScalarAsync(a, "SELECT lastError FROM SYNC_OUTBOX WHERE entityGuid = 'p1'"))!);
+        Assert.True((long)(await ScalarAsync(a, "SELECT retryNotBefore - strftime('%s','now') FROM SYNC_OUTBOX WHERE entityGuid = 'p1'"))! > 60);
+
+        // Not due yet: the next push sends nothing.
+        await SoltedexSyncKit.PushChangesAsync(a, client);
+        Assert.Equal(1, transport.Saves);
+        Assert.Equal(1, await SoltedexSyncKit.PendingChangeCountAsync(a));
+    }
+}
