@@ -10,11 +10,6 @@ namespace EvvaTro.Data
     internal static class NamespaceMarker { }
 }
 
-namespace EvvaTro.Core.Identity
-{
-    internal static class NamespaceMarker { }
-}
-
 namespace EvvaTro.Core.Permissions
 {
     internal static class NamespaceMarker { }

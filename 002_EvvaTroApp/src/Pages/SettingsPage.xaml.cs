@@ -90,7 +90,7 @@ public sealed partial class SettingsPage : Page
             // Results are dropped if the page was unloaded, a newer refresh started, or another
             // database was opened during the awaits above.
             if (!_active || version != _loadVersion || path != LocalWorkspace.Current.FilePath) return;
-            _status = snapshot.Status;
+            _status = snapshot.status;
             _displayedPath = path;
             _displayedGeneration = LocalWorkspace.Current.Generation;
             DatabaseNameText.Text = Path.GetFileNameWithoutExtension(path);
@@ -132,7 +132,7 @@ public sealed partial class SettingsPage : Page
     private void RenderState()
     {
         var workspace = _status?.Workspace;
-        var local = workspace?.State == SyncWorkspaceState.Local;
+        var local = workspace?.State == SyncWorkspaceState.Off;
         var suspended = workspace?.State == SyncWorkspaceState.Suspended;
         // Actions are allowed only when the shown status belongs to the file and generation open
         // right now, and the sync coordinator is not blocking changes. Otherwise a button could

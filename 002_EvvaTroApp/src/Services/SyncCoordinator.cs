@@ -29,8 +29,8 @@ public sealed partial class SyncCoordinator : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(CanResumeInitial))] private bool _needsSignIn;
     [ObservableProperty] private string? _blockReason;
     public bool CanResumeInitial => IsBound && !NeedsSignIn && NeedsResume;
-    public IReadOnlyList<(string PersonGuid, string DisplayName)> IdentityCandidates { get; private set; } =
-        Array.Empty<(string PersonGuid, string DisplayName)>();
+    public IReadOnlyList<(string Guid, string Name)> IdentityCandidates { get; private set; } =
+        Array.Empty<(string Guid, string Name)>();
     private SyncInfrastructureStatus? _infrastructureStatus;
     private string? _statusPath;
     /// <summary>
@@ -98,7 +98,7 @@ public sealed partial class SyncCoordinator : ObservableObject
         BlockReason = current is null ? "Сначала откройте базу."
             : current.Workspace.State == SyncWorkspaceState.Off
                 ? "Подключите Soltedex через мастер в настройках."
-            : current.Workspace.State == SyncWorkspaceState.Paused
+            : current.Workspace.State == SyncWorkspaceState.Suspended
                 ? "Синхронизация отключена. Включите её в настройках; данные и очередь правок сохранены."
             : NeedsSignIn ? "Войдите в Soltedex в настройках. Файл помнит свою учётную запись, а пароль хранится на этом компьютере."
             : IdentityCandidates.Count > 0 || current.Workspace.HasPendingIdentityDecision
@@ -278,14 +278,14 @@ public sealed partial class SyncCoordinator : ObservableObject
                         await SoltedexSyncKit.PullEverythingAsync(connection, client, progress, token);
                         await SoltedexSyncKit.MarkUnsyncedForUploadAsync(connection, token);
                     }
-                    List<PushSummary> pushed = [.. await SoltedexSyncKit.PushChangesAsync(connection, client, progress: progress, cancellationToken: token)];
+                    List<PushSummary> pushed = [.. await SoltedexSyncKit.PushChangesAsync(connection, client, onProgress: progress, cancellationToken: token)];
                     // The second pull and push pick up server changes made meanwhile. They are
                     // skipped when the first push was interrupted.
                     if (!pushOnly && !pushed.Any(summary => summary.Interrupted))
                     {
                         await SoltedexSyncKit.PullEverythingAsync(connection, client, progress, token);
                         await SoltedexSyncKit.MarkUnsyncedForUploadAsync(connection, token);
-                        pushed.AddRange(await SoltedexSyncKit.PushChangesAsync(connection, client, progress: progress, cancellationToken: token));
+                        pushed.AddRange(await SoltedexSyncKit.PushChangesAsync(connection, client, onProgress: progress, cancellationToken: token));
                     }
                     int waiting = await SoltedexSyncKit.PendingChangeCountAsync(connection, token);
                     int conflicts = await SyncConflictResolver.CountOpenAsync(connection, token);
@@ -305,10 +305,10 @@ public sealed partial class SyncCoordinator : ObservableObject
             OnProgress(complete
                 ? pushOnly ? "Отправка завершена. Входящие изменения не проверялись." : "Синхронизация завершена."
                 : $"Обмен выполнен частично. Ожидают отправки: {waiting}. Конфликтов: {conflicts}. Отклонено: {rejected}.");
-            return complete ? SyncRunResult.Complete : SyncRunResult.Incomplete;
+            return complete ? SyncRunResult.Completed : SyncRunResult.Partial;
         }
         catch (OperationCanceledException) { return SyncRunResult.Cancelled; }
-        catch (SyncException ex) when (ex.Kind is SyncFailureKind.Authentication or SyncFailureKind.BoundAccount)
+        catch (SyncException ex) when (ex.Kind is SyncErrorKind.AuthenticationFailed or SyncErrorKind.AccountMismatch)
         {
             Credentials.RequireSignIn();
             await RefreshStatusAsync();

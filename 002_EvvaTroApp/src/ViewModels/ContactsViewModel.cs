@@ -174,7 +174,7 @@ public sealed partial class ContactsViewModel : ObservableObject
         var sync = await DatabaseWork.RunAsync(token => SyncWorkspaceStore.LoadAsync(dbPath, token));
         // A card can be created as the author only for a database with no sync binding; a bound
         // database gets its author from the account.
-        if (sync is not null && sync.State != SyncWorkspaceState.Unbound)
+        if (sync is not null && sync.State != SyncWorkspaceState.Off)
             throw new InvalidOperationException("Автор этой базы задан учётной записью Soltedex.");
         // The path is checked before and after saving, because either await can finish after the
         // user has opened another database.
