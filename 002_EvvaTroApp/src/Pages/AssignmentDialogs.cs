@@ -27,7 +27,7 @@ internal static class AssignmentDialogs
         }
         // Only physical persons can be executors. When there are none, the dialog is not shown at
         // all and a hint is displayed instead.
-        var executors = people.Where(p => p.Type == PersonType.Physical)
+        var executors = people.Where(p => p.Type == PersonType.Natural)
             .Select(p => new PersonChoice(p.Guid, p.DisplayName)).ToList();
         if (executors.Count == 0)
         {

@@ -29,7 +29,7 @@ internal static class TaskDialogs
         var initialPersonal = personal.IsOn;
         var personBox = PersonBox(people, existing?.ExecutorGuid);
         var roleBox = RoleBox(existing?.ParticipantTypeNum ?? 2);
-        var due = DateField("Срок до дня", presetDue);
+        var due = DateField("Срок до дня", presetDue ?? existing?.DueDate);
         var location = Field("Место", existing?.Location ?? "");
         // A task counts as all-day only when both the start and end minutes are 0. A new task
         // always starts with the all-day box unchecked.
@@ -167,7 +167,7 @@ internal static class TaskDialogs
         };
         // result is set only by a primary click that succeeded. A cancelled or failed save leaves
         // the dialog open, and closing it by other means returns null.
-        return await ContentDialogHost.ShowAsync(dialog) == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary ? result : null;
+        return await AppDialogs.ShowAsync(dialog) == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary ? result : null;
     }
 
     public static Task TipAsync(Microsoft.UI.Xaml.XamlRoot xamlRoot, string title, string message)

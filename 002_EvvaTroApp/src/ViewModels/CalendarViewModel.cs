@@ -95,7 +95,7 @@ public sealed partial class CalendarViewModel : ObservableObject
 
     public CaseEvent? FindEvent(CalendarEntry entry)
     {
-        if (entry.Kind != CalendarEntryKind.CaseEvent || string.IsNullOrWhiteSpace(entry.EventGuid))
+        if (entry.Kind != CalendarEntryKind.Event || string.IsNullOrWhiteSpace(entry.EventGuid))
             return null;
         return _eventsByGuid.TryGetValue(entry.EventGuid, out var caseEvent)
             ? caseEvent

@@ -168,7 +168,7 @@ public sealed partial class ContactsViewModel : ObservableObject
 
     public async Task CreateOwnAsync(Person person)
     {
-        if (person.Type != PersonType.Individual)
+        if (person.Type != PersonType.Natural)
             throw new InvalidOperationException("Своей карточкой может быть только физическое лицо.");
         var dbPath = LocalWorkspace.Current.FilePath;
         var sync = await DatabaseWork.RunAsync(token => SyncWorkspaceStore.LoadAsync(dbPath, token));

@@ -188,7 +188,9 @@ public sealed partial class TimeViewModel : ObservableObject
         var today = DateOnly.FromDateTime(DateTime.Today);
         return period switch
         {
+            "day" => today,
             "month" => new DateOnly(today.Year, today.Month, 1),
+            "year" => new DateOnly(today.Year, 1, 1),
             "all" => null,
             _ => today.AddDays(-6)
         };

@@ -99,13 +99,16 @@ public static class SyncBase
 
     /// <summary>
     /// Before the first local edit of a clean synchronized row, keeps the row as it is (the
-    /// server's version) as the baseline; does nothing for a dirty or never-synchronized row.
+    /// server's version) as the baseline; does nothing for a dirty or never-synchronized row. A
+    /// child row (no usn of its own) counts as synchronized while it is clean.
     /// </summary>
-    public static async Task CaptureAsync(SqliteConnection connection, SqliteTransaction? transaction, string table, string guid, CancellationToken cancellationToken)
+    public static async Task CaptureAsync(SqliteConnection connection, SqliteTransaction? transaction, string table, string guid,
+        CancellationToken cancellationToken, bool child = false)
     {
         await using var command = connection.CreateCommand();
         command.Transaction = transaction;
-        command.CommandText = $"SELECT * FROM \"{table}\" WHERE guid = $guid AND COALESCE(isChanged, 0) = 0 AND COALESCE(usn, -1) >= 0;";
+        command.CommandText = $"SELECT * FROM \"{table}\" WHERE guid = $guid AND COALESCE(isChanged, 0) = 0"
+            + (child ? ";" : " AND COALESCE(usn, -1) >= 0;");
         command.Parameters.AddWithValue("$guid", guid);
         var row = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
         await using (var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))

@@ -31,14 +31,20 @@ public static class WorkspaceSchema
     [
         Root("PERSON_DATA", ["typeNum INTEGER", "fullName TEXT", "lastName TEXT", "firstName TEXT", "secondName TEXT",
             "publicName TEXT", "inn TEXT", "ogrn TEXT", "birthDate TEXT", "avatarURL TEXT", .. Audit, "notes TEXT",
-            "formName TEXT", "importDate TEXT", "accessNum INTEGER"]),
+            "formName TEXT", "importDate TEXT", "accessNum INTEGER",
+            "opfCode TEXT", "countryName TEXT", "birthPlace TEXT"]),
+        // Phones and e-mails of a person (channel "phone" or "email"); kept on this computer only.
+        new("PERSON_CONTACT", ["guid TEXT PRIMARY KEY NOT NULL", "personGuid TEXT", "channel TEXT", "value TEXT", "kind TEXT",
+            "isPrimary INTEGER DEFAULT 0", "note TEXT", "isDeleted INTEGER DEFAULT 0"], []),
         Root("CASE_DATA", ["title TEXT", "description TEXT", "start TEXT", "finish TEXT", "statusNum INTEGER", "code TEXT",
             "numberInCourt TEXT", "uid TEXT", "link TEXT", "accessNum INTEGER", "basicDebt REAL", "fineDebt REAL",
-            "attention TEXT", .. Audit, "isPaymentLess INTEGER"]),
+            "attention TEXT", .. Audit, "isPaymentLess INTEGER",
+            "path TEXT", "persAccount TEXT", "debtPeriodBeg TEXT", "debtPeriodEnd TEXT", "overhaulDebt REAL", "overhaulFineDebt REAL"]),
         Child("CASE_PERSON", "caseGuid", ["personGuid TEXT", "typeNum INTEGER", "typeName TEXT", "notes TEXT", "availableToPerson INTEGER"]),
-        Child("CASE_STAGE", "caseGuid", ["stageName TEXT", "numberInCourt TEXT", "dateActBeg TEXT", "dateActEnd TEXT"]),
+        Child("CASE_STAGE", "caseGuid", ["stageName TEXT", "numberInCourt TEXT", "dateActBeg TEXT", "dateActEnd TEXT",
+            "instance INTEGER", "notes TEXT"]),
         Child("CASE_EVENT", "caseGuid", ["eventCode TEXT", "eventDate TEXT", "notes TEXT", "isPlanned INTEGER",
-            "actualDate TEXT", "outcomeCode TEXT"]),
+            "actualDate TEXT", "outcomeCode TEXT", "sourceType TEXT", "sourceUrl TEXT"]),
         Child("CASE_DEBT", "caseGuid", ["dateAct TEXT", "debit REAL", "credit REAL"]),
         new("REF_CASEEVENT", ["code TEXT NOT NULL UNIQUE", "value TEXT"], []),
         Root("CASE_DEADLINE", ["caseGuid TEXT", "deadlineTypeCode TEXT", "title TEXT", "label TEXT", "dueDate TEXT", "side TEXT",
@@ -46,18 +52,25 @@ public static class WorkspaceSchema
             "created INTEGER", "updated INTEGER"]),
         Root("TASK_DATA", ["caption TEXT", "message TEXT", "start TEXT", "finish TEXT", "taskComplete INTEGER", "timeFact REAL",
             "taskStatus INTEGER", "parentGuid TEXT", "accessNum INTEGER", "gtd_status TEXT", "code TEXT", .. Audit,
-            "parentId INTEGER", "moveToAct INTEGER"]),
+            "parentId INTEGER", "moveToAct INTEGER", "location TEXT", "estimateExpected INTEGER"]),
         Child("TASK_PERSON", "taskGuid", ["personGuid TEXT", "typeNum INTEGER", "typeName TEXT", "availableToPerson INTEGER"]),
         Root("TIME_ENTRY", ["entryDate TEXT", "durationMin INTEGER", "billable INTEGER", "activityCode TEXT", "description TEXT",
-            "authorGuid TEXT", "caseGuid TEXT", "taskGuid TEXT", "created INTEGER", "updated INTEGER"]),
+            "authorGuid TEXT", "caseGuid TEXT", "taskGuid TEXT", "created INTEGER", "updated INTEGER",
+            "startMin INTEGER", "source TEXT", "employerGuid TEXT", "clientGuid TEXT"]),
         Root("AUTHORITY_DATA", ["kind TEXT", "number TEXT", "issueDate TEXT", "expiryDate TEXT", "status TEXT", "powers TEXT",
             "caseRefs TEXT", "taskRefs TEXT", "created INTEGER", "updated INTEGER"]),
-        Root("MONITORING_REQUEST_DATA", ["title TEXT", "uri TEXT", "filterPerson TEXT", "filterUID TEXT", "created INTEGER", "updated INTEGER"]),
-        Root("MONITORING_CASE_DATA", ["caseUin TEXT", "caseNum TEXT", "caseGuid TEXT", "courtName TEXT", "created INTEGER", "updated INTEGER"]),
+        Root("MONITORING_REQUEST_DATA", ["title TEXT", "uri TEXT", "filterPerson TEXT", "filterUID TEXT", "created INTEGER", "updated INTEGER",
+            // Kept on this computer only: the request's kind, filters and schedule.
+            "description TEXT", "kind INTEGER", "filterDirectCaseUrl TEXT", "filterCourtCode TEXT", "filterCourtName TEXT", "filterCourtUrl TEXT",
+            "filterDateStart TEXT", "filterDateStop TEXT", "filterCaseType INTEGER", "isActive INTEGER DEFAULT 1", "intervalMinutes INTEGER DEFAULT 0",
+            "nextCheckAt INTEGER", "lastCheckedAt INTEGER", "lastError TEXT", "checksWithoutChanges INTEGER DEFAULT 0"]),
+        Root("MONITORING_CASE_DATA", ["caseUin TEXT", "caseNum TEXT", "caseGuid TEXT", "courtName TEXT", "created INTEGER", "updated INTEGER",
+            "title TEXT", "status TEXT", "judge TEXT", "nextHearing TEXT", "participants TEXT", "sourceUrl TEXT", "hasChanges INTEGER DEFAULT 0"]),
         Root("MONITORING_REQUEST_CASE_RELATION", ["monitoringCaseGuid TEXT", "monitoringRequestGuid TEXT", "isBroken INTEGER"]),
         Root("MONITORING_RUN", ["monitoringRequestGuid TEXT", "source TEXT", "startedAt INTEGER", "finishedAt INTEGER",
             "status INTEGER", "errorMessage TEXT"]),
-        Root("MONITORING_EVENT", ["monitoringRequestGuid TEXT", "monitoringCaseGuid TEXT", "kind TEXT", "detail TEXT", "occurredAt INTEGER"]),
+        Root("MONITORING_EVENT", ["monitoringRequestGuid TEXT", "monitoringCaseGuid TEXT", "kind TEXT", "detail TEXT", "occurredAt INTEGER",
+            "title TEXT", "description TEXT", "caseNumber TEXT", "courtName TEXT", "sourceUrl TEXT"]),
         Root("MONITORING_CASE_TRACKS", ["monitoringCaseGuid TEXT", "trackShot TEXT", "trackIsFailure INTEGER", "trackPriorShot TEXT",
             "trackShotNumber INTEGER", "haveChanges INTEGER", "isProcessed INTEGER", "created INTEGER"]),
         Root("FINANCE_AGREEMENT", ["number TEXT", "date TEXT", "documentType TEXT", "currency TEXT", "start TEXT", "finish TEXT",
@@ -85,6 +98,9 @@ public static class WorkspaceSchema
             "details TEXT", "description TEXT", "ownerGuid TEXT", "contractorGuid TEXT", "customerGuid TEXT", "creditedPartyGuid TEXT",
             "allocatedSum INTEGER", "unallocated INTEGER", "status TEXT", .. Audit]),
         Root("FINANCE_ALLOCATION", ["paymentGuid TEXT", "chargeGuid TEXT", "sum INTEGER", "note TEXT", .. Audit]),
+
+        // Saved filter conditions per section; kept in the file, not synchronized.
+        new("FILTER_PRESET", ["guid TEXT PRIMARY KEY NOT NULL", "section TEXT NOT NULL", "name TEXT NOT NULL", "rows TEXT", "created INTEGER"], []),
 
         // Sync bookkeeping. retryNotBefore must default to 0: enqueuing never sets it.
         new("SYNC_OUTBOX", ["id INTEGER PRIMARY KEY AUTOINCREMENT", "operationId TEXT NOT NULL UNIQUE", "entityKind TEXT NOT NULL",
@@ -114,7 +130,7 @@ public static class WorkspaceSchema
     private static readonly string[] Indexes =
     [
         "CASE_PERSON(caseGuid)", "CASE_PERSON(personGuid)", "CASE_STAGE(caseGuid)", "CASE_EVENT(caseGuid)", "CASE_DEBT(caseGuid)",
-        "TASK_DATA(parentGuid)", "TASK_PERSON(taskGuid)", "TIME_ENTRY(caseGuid)", "FINANCE_CHARGE(agreementGuid)",
+        "TASK_DATA(parentGuid)", "PERSON_CONTACT(personGuid)", "TASK_PERSON(taskGuid)", "TIME_ENTRY(caseGuid)", "FINANCE_CHARGE(agreementGuid)",
         "FINANCE_ALLOCATION(paymentGuid)", "FINANCE_ALLOCATION(chargeGuid)", "SYNC_OUTBOX(entityGuid)", "SYNC_CONFLICT(entityGuid)",
     ];
 
