@@ -323,7 +323,6 @@ public sealed partial class MainWindow : Window
     {
         [typeof(DashboardPage)] = "dashboard",
         [typeof(SearchPage)] = "search",
-        [typeof(IntentLabPage)] = "intent-lab",
         [typeof(CasesPage)] = "cases",
         [typeof(CaseDetailPage)] = "cases",
         [typeof(InboxPage)] = "inbox",
@@ -454,7 +453,7 @@ public sealed partial class MainWindow : Window
         {
             // The stored query is passed so the search page reopens with the last search.
             case "search": NavigateTopLevel(typeof(SearchPage), Session.SearchQuery, tag); break;
-            case "intent-lab": NavigateTopLevel(typeof(IntentLabPage), null, tag); break;
+            case "intent-lab": NavigateTopLevel(typeof(PlaceholderPage), PlaceholderSection.IntentLab, tag); break;
             case "dashboard": NavigateTopLevel(typeof(DashboardPage), tag: tag); break;
             case "cases": NavigateTopLevel(typeof(CasesPage), tag: tag); break;
             case "inbox": NavigateTopLevel(typeof(InboxPage), tag: tag); break;

@@ -119,7 +119,7 @@ public sealed partial class DocumentsPage : Page
             var templates = await Vm.ListTemplatesAsync();
             var cases = await LocalCaseService.Current.ListAsync();
             var pick = await TemplateDialogs.ShowGenerateAsync(
-                XamlRoot, templates, cases, defaultCaseGuid: null);
+                XamlRoot, templates, cases, selected: null);
             // A null pick means the dialog was cancelled. Nothing is generated.
             if (pick is null) return;
 

@@ -1,5 +1,4 @@
 using Kalends;
-using EvvaTro.App.Windowing;
 using EvvaTro.Core.Cases;
 using EvvaTro.Core.Identity;
 using EvvaTro.Core.Permissions;

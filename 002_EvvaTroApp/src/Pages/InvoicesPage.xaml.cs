@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Navigation;
 using EvvaTro.App.Controls;
-using EvvaTro.App.Navigation;
 using EvvaTro.App.ViewModels;
 using EvvaTro.Core.Finance;
 using EvvaTro.Core.Workspace;

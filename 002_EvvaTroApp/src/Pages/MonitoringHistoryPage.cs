@@ -113,8 +113,8 @@ public sealed class MonitoringRequestViewItem : IMonitoringRow
 
         var kind = request.Kind switch
         {
-            MonitoringRequestKind.Link => "По ссылке",
-            MonitoringRequestKind.CaseUid => "По УИД",
+            MonitoringRequestKind.DirectUrl => "По ссылке",
+            MonitoringRequestKind.Uid => "По УИД",
             _ => "По параметрам",
         };
         var caseNumber = request.LastSnapshot?.CaseNumber;
@@ -153,7 +153,7 @@ public sealed class MonitoringRequestViewItem : IMonitoringRow
             StatusBrush = brush,
             CanRun = request.IsActive && !request.IsRunning && !paused,
             CanEdit = !request.IsRunning,
-            CanOpen = request.Kind == MonitoringRequestKind.Link
+            CanOpen = request.Kind == MonitoringRequestKind.DirectUrl
                 && !string.IsNullOrWhiteSpace(request.FilterDirectCaseUrl),
         };
         // The signature includes the internal state and the three Can* flags, so a change in which
@@ -241,12 +241,3 @@ public sealed class MonitoringErrorViewItem : IMonitoringRow
     public string Signature => Host + "\u001F" + Message;
 }
 
-internal sealed class AllocationWork
-{
-    public required bool Release { get; init; }
-    public required string ChargeGuid { get; init; }
-    /// <summary>
-    /// When Sum is not set it defaults to 0.
-    /// </summary>
-    public long Sum { get; init; }
-}

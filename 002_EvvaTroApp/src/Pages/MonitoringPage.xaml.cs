@@ -1,5 +1,4 @@
 using EvvaTro.App.Services;
-using EvvaTro.App.Theming;
 using EvvaTro.Core.Cases;
 using EvvaTro.Core.Contacts;
 using EvvaTro.Core.Monitoring;

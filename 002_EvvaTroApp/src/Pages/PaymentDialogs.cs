@@ -8,15 +8,6 @@ using Windows.UI;
 
 namespace EvvaTro.App.Pages;
 
-internal enum PaymentCardAction
-{
-    Close,
-    Edit,
-    Post,
-    Cancel,
-    Allocate
-}
-
 /// <summary>
 /// Release = true removes the allocation from ChargeGuid and leaves Sum at 0. Release = false
 /// allocates Sum kopecks to ChargeGuid.
@@ -218,13 +209,13 @@ internal static class PaymentDialogs
                 else base0 = me;
             }
             _payer = new DialogSuggest("Плательщик", choices, existing?.CustomerGuid ?? presetPayerGuid,
-                "кто отдал деньги", placeholder: "Не указан", enabled: existing?.IsEditable ?? true);
+                "кто отдал деньги", emptyName: "Не указан", enabled: existing?.IsEditable ?? true);
             _payee = new DialogSuggest("Получатель денег", choices, existing?.Payee()?.Guid ?? base0,
-                "кто взял деньги", placeholder: "Не указан", enabled: existing?.IsEditable ?? true);
+                "кто взял деньги", emptyName: "Не указан", enabled: existing?.IsEditable ?? true);
             // If no separate credited party is stored, the payer is proposed, since by default the
             // payer settles its own debt.
             _credited = new DialogSuggest("Чьё обязательство погашается", choices, existing?.CreditedPartyGuid ?? existing?.CustomerGuid ?? presetPayerGuid,
-                "если платил не должник", placeholder: "Тот же плательщик", enabled: existing?.IsEditable ?? true);
+                "если платил не должник", emptyName: "Тот же плательщик", enabled: existing?.IsEditable ?? true);
             _payer.Changed += RefreshDirection;
             _payee.Changed += RefreshDirection;
 

@@ -109,6 +109,14 @@ public sealed class PlaceholderSection
         Message = "Раздел открывается из пункта «Платежи» в сайдбаре.",
     };
 
+    public static PlaceholderSection IntentLab { get; } = new()
+    {
+        Tag = "intent-lab",
+        Title = "Разбор запросов",
+        Subtitle = "Модуль разбора запросов не подключён.",
+        Message = "Раздел откроется, когда модуль будет подключён.",
+    };
+
     /// <summary>
     /// Matching is exact and case-sensitive: "Time" returns null. Each key must equal that
     /// section's Tag, and unknown or null tags give null.
@@ -122,6 +130,7 @@ public sealed class PlaceholderSection
             "acts" => Acts,
             "invoices" => Invoices,
             "payments" => Payments,
+            "intent-lab" => IntentLab,
             _ => null,
         };
 }

@@ -95,7 +95,7 @@ public sealed partial class ReceivablesPage : Page
         }
         catch (Exception exception)
         {
-            _ = await AgreementDialogs.TipAsync(XamlRoot, "Дебиторка", exception.Message);
+            await AgreementDialogs.TipAsync(XamlRoot, "Дебиторка", exception.Message);
         }
     }
 }

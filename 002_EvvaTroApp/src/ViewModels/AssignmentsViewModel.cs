@@ -105,10 +105,10 @@ public sealed partial class AssignmentsViewModel : ObservableObject
             ApplyFilter();
     }
 
-    public async Task AcceptAsync(AssignmentItem item) => await MutateAsync(() => _assignments.AcceptAsync(item.Guid, RequireActor(), item.Status, updatedBy: LocalWorkspace.Current.FilePath));
-    public async Task RejectAsync(AssignmentItem item, string? reason) => await MutateAsync(() => _assignments.RejectAsync(item.Guid, RequireActor(), item.Status, reason, updatedBy: LocalWorkspace.Current.FilePath));
-    public async Task CompleteAsync(AssignmentItem item, string? note) => await MutateAsync(() => _assignments.CompleteAsync(item.Guid, RequireActor(), item.Status, note, updatedBy: LocalWorkspace.Current.FilePath));
-    public async Task RevokeAsync(AssignmentItem item, string? reason) => await MutateAsync(() => _assignments.RevokeAsync(item.Guid, RequireActor(), item.Status, reason, updatedBy: LocalWorkspace.Current.FilePath));
+    public async Task AcceptAsync(AssignmentItem item) => await MutateAsync(() => _assignments.AcceptAsync(item.Guid, RequireActor(), item.Status, databasePath: LocalWorkspace.Current.FilePath));
+    public async Task RejectAsync(AssignmentItem item, string? reason) => await MutateAsync(() => _assignments.RejectAsync(item.Guid, RequireActor(), item.Status, reason, databasePath: LocalWorkspace.Current.FilePath));
+    public async Task CompleteAsync(AssignmentItem item, string? note) => await MutateAsync(() => _assignments.CompleteAsync(item.Guid, RequireActor(), item.Status, note, databasePath: LocalWorkspace.Current.FilePath));
+    public async Task RevokeAsync(AssignmentItem item, string? reason) => await MutateAsync(() => _assignments.RevokeAsync(item.Guid, RequireActor(), item.Status, reason, databasePath: LocalWorkspace.Current.FilePath));
 
     /// <summary>
     /// Runs one write, reloads the list, then reselects the saved assignment by its guid.

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using EvvaTro.App.Services;
 using EvvaTro.Core.Finance;
-using EvvaTro.Core.Geo;
 using EvvaTro.Core.Sync;
 using EvvaTro.Core.Workspace;
 using Microsoft.UI.Xaml;

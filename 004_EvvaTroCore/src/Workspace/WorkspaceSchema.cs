@@ -58,7 +58,7 @@ public static class WorkspaceSchema
             "authorGuid TEXT", "caseGuid TEXT", "taskGuid TEXT", "created INTEGER", "updated INTEGER",
             "startMin INTEGER", "source TEXT", "employerGuid TEXT", "clientGuid TEXT"]),
         Root("AUTHORITY_DATA", ["kind TEXT", "number TEXT", "issueDate TEXT", "expiryDate TEXT", "status TEXT", "powers TEXT",
-            "caseRefs TEXT", "taskRefs TEXT", "created INTEGER", "updated INTEGER"]),
+            "caseRefs TEXT", "taskRefs TEXT", "created INTEGER", "updated INTEGER", "principalGuid TEXT", "representativeGuid TEXT"]),
         Root("MONITORING_REQUEST_DATA", ["title TEXT", "uri TEXT", "filterPerson TEXT", "filterUID TEXT", "created INTEGER", "updated INTEGER",
             // Kept on this computer only: the request's kind, filters and schedule.
             "description TEXT", "kind INTEGER", "filterDirectCaseUrl TEXT", "filterCourtCode TEXT", "filterCourtName TEXT", "filterCourtUrl TEXT",
@@ -99,6 +99,17 @@ public static class WorkspaceSchema
             "allocatedSum INTEGER", "unallocated INTEGER", "status TEXT", .. Audit]),
         Root("FINANCE_ALLOCATION", ["paymentGuid TEXT", "chargeGuid TEXT", "sum INTEGER", "note TEXT", .. Audit]),
 
+        // Kept in the file, not synchronized: documents with their versions and templates, assignments with their history.
+        new("DOCUMENT_DATA", ["guid TEXT PRIMARY KEY NOT NULL", "title TEXT", "docType TEXT", "number TEXT", "docDate TEXT", "description TEXT",
+            "fileName TEXT", "direction INTEGER", "prepStatus INTEGER", "caseGuid TEXT", "templateGuid TEXT", .. Audit, "isDeleted INTEGER DEFAULT 0"], []),
+        new("DOCUMENT_VERSION", ["guid TEXT PRIMARY KEY NOT NULL", "documentGuid TEXT", "number INTEGER", "fileName TEXT", "note TEXT", .. Audit,
+            "isDeleted INTEGER DEFAULT 0"], []),
+        new("DOCUMENT_TEMPLATE", ["guid TEXT PRIMARY KEY NOT NULL", "title TEXT", "description TEXT", "fileName TEXT", "category TEXT", "docType TEXT",
+            "placeholders TEXT", "sourceTree TEXT", .. Audit, "isDeleted INTEGER DEFAULT 0"], []),
+        new("ASSIGNMENT_DATA", ["guid TEXT PRIMARY KEY NOT NULL", "targetType TEXT", "targetGuid TEXT", "assignedByGuid TEXT", "assignedToGuid TEXT",
+            "dueDate TEXT", "priority INTEGER", "message TEXT", "expectedResult TEXT", "status TEXT", "rejectReason TEXT", "revokeReason TEXT",
+            "completionNote TEXT", .. Audit, "isDeleted INTEGER DEFAULT 0"], []),
+        new("ASSIGNMENT_EVENT", ["guid TEXT PRIMARY KEY NOT NULL", "assignmentGuid TEXT", "eventCode TEXT", "details TEXT", "personGuid TEXT", "created INTEGER"], []),
         // Saved filter conditions per section; kept in the file, not synchronized.
         new("FILTER_PRESET", ["guid TEXT PRIMARY KEY NOT NULL", "section TEXT NOT NULL", "name TEXT NOT NULL", "rows TEXT", "created INTEGER"], []),
 
@@ -131,7 +142,7 @@ public static class WorkspaceSchema
     [
         "CASE_PERSON(caseGuid)", "CASE_PERSON(personGuid)", "CASE_STAGE(caseGuid)", "CASE_EVENT(caseGuid)", "CASE_DEBT(caseGuid)",
         "TASK_DATA(parentGuid)", "PERSON_CONTACT(personGuid)", "TASK_PERSON(taskGuid)", "TIME_ENTRY(caseGuid)", "FINANCE_CHARGE(agreementGuid)",
-        "FINANCE_ALLOCATION(paymentGuid)", "FINANCE_ALLOCATION(chargeGuid)", "SYNC_OUTBOX(entityGuid)", "SYNC_CONFLICT(entityGuid)",
+        "FINANCE_ALLOCATION(paymentGuid)", "DOCUMENT_VERSION(documentGuid)", "ASSIGNMENT_EVENT(assignmentGuid)", "FINANCE_ALLOCATION(chargeGuid)", "SYNC_OUTBOX(entityGuid)", "SYNC_CONFLICT(entityGuid)",
     ];
 
     /// <summary>
