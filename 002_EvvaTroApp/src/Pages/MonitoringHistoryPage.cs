@@ -217,6 +217,52 @@ public sealed class MonitoringCaseViewItem : IMonitoringRow
     public bool CanEdit { get; set; }
     public bool CanOpen { get; set; }
 
+    public static MonitoringCaseViewItem From(
+        LocalMonitoringCase monitoringCase,
+        LocalMonitoringRequest? request,
+        DateTimeOffset now,
+        bool paused
+    )
+    {
+        var status = string.IsNullOrWhiteSpace(monitoringCase.Status) ? "Статус не указан" : monitoringCase.Status;
+        var row = new MonitoringCaseViewItem
+        {
+            Id = request?.Id.ToString() ?? "",
+            MonitoringCaseId = monitoringCase.Id.ToString(),
+            CaseNumber = string.IsNullOrWhiteSpace(monitoringCase.CaseNum) ? monitoringCase.CaseUin : monitoringCase.CaseNum,
+            Title = monitoringCase.Title,
+            CourtName = monitoringCase.CourtName,
+            Status = status,
+            Judge = monitoringCase.Judge,
+            Hearing = monitoringCase.NextHearing,
+            Participants = monitoringCase.Participants,
+            SourceUrl = monitoringCase.SourceUrl,
+            UpdatedText = monitoringCase.UpdatedAt is { } updated ? "Обновлено " + RelativePast(updated, now) : "",
+            CrmActionText = monitoringCase.CaseGuid.HasValue ? "Открыть дело" : "Завести дело",
+            CrmLinkCaption = monitoringCase.CaseGuid.HasValue ? "Связано с делом CRM" : "",
+            StatusBrush = request?.LastError != null ? MonitoringBrushes.Error
+                : monitoringCase.HasChanges ? MonitoringBrushes.Change
+                : MonitoringBrushes.Idle,
+            JudgeVisibility = Show(monitoringCase.Judge),
+            HearingVisibility = Show(monitoringCase.NextHearing),
+            ParticipantsVisibility = Show(monitoringCase.Participants),
+            CrmLinkVisibility = monitoringCase.CaseGuid.HasValue ? Visibility.Visible : Visibility.Collapsed,
+            CanRun = request is { IsActive: true, IsRunning: false } && !paused,
+            CanEdit = request is { IsRunning: false },
+            CanOpen = !string.IsNullOrWhiteSpace(monitoringCase.SourceUrl),
+        };
+        row.Signature = string.Join('\u001F',
+            row.Id, row.MonitoringCaseId, row.CaseNumber, row.Title, row.CourtName, row.Status,
+            row.Judge, row.Hearing, row.Participants, row.SourceUrl, row.UpdatedText,
+            row.CrmActionText, row.CrmLinkCaption, request?.LastError != null, monitoringCase.HasChanges,
+            row.CanRun, row.CanEdit, row.CanOpen
+        );
+        return row;
+    }
+
+    private static Visibility Show(string value) =>
+        string.IsNullOrWhiteSpace(value) ? Visibility.Collapsed : Visibility.Visible;
+
     /// <summary>
     /// This duplicates MonitoringRequestViewItem.FormatRequestTime, and the two should stay in step
     /// so that times read the same across tabs.
