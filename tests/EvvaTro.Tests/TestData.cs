@@ -17,6 +17,13 @@ public sealed class TempFolder : IDisposable
         Environment.SetEnvironmentVariable("EVVATRO_DATA_DIR", System.IO.Path.Combine(Path, "appdata"));
     }
 
+    /// <summary>Waits for a debounced view-model update to land.</summary>
+    public static async Task EventuallyAsync(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
+        Assert.True(condition());
+    }
+
     public string File(string name) => System.IO.Path.Combine(Path, name);
 
     public void Dispose()
