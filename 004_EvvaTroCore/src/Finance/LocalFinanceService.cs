@@ -27,13 +27,13 @@ public sealed class LocalFinanceService
     public async Task<Agreement?> GetAsync(string guid, CancellationToken cancellationToken = default) =>
         (await LocalRows.ReadAsync(Path, (connection, token) => LoadAgreementsAsync(connection, guid, token), cancellationToken)).FirstOrDefault();
 
-    private static async Task<List<Agreement>> LoadAgreementsAsync(SqliteConnection connection, string? guid, CancellationToken token)
+    private static async Task<List<Agreement>> LoadAgreementsAsync(SqliteConnection connection, string? guid, CancellationToken token, SqliteTransaction? transaction = null)
     {
-        var people = await PeopleAsync(connection, token);
-        var cases = (await LocalRows.QueryAsync(connection, null, "SELECT guid, title FROM CASE_DATA WHERE COALESCE(isDeleted, 0) = 0;",
+        var people = await PeopleAsync(connection, token, transaction);
+        var cases = (await LocalRows.QueryAsync(connection, transaction, "SELECT guid, title FROM CASE_DATA WHERE COALESCE(isDeleted, 0) = 0;",
             row => (row.Str("guid"), row.Str("title")), token)).ToDictionary(item => item.Item1, item => item.Item2, StringComparer.OrdinalIgnoreCase);
         async Task<ILookup<string, T>> Children<T>(string table, string parent, Func<Row, T> map) =>
-            (await LocalRows.QueryAsync(connection, null, $"SELECT * FROM \"{table}\" WHERE COALESCE(isDeleted, 0) = 0 ORDER BY rowid;",
+            (await LocalRows.QueryAsync(connection, transaction, $"SELECT * FROM \"{table}\" WHERE COALESCE(isDeleted, 0) = 0 ORDER BY rowid;",
                 row => (Parent: row.Str(parent), Item: map(row)), token)).ToLookup(item => item.Parent, item => item.Item, StringComparer.OrdinalIgnoreCase);
         var parties = await Children("FINANCE_AGREEMENT_PARTY", "agreementGuid", row => new AgreementParty
         {
@@ -77,7 +77,7 @@ public sealed class LocalFinanceService
             engagement.Matters = matters[engagement.Guid!].ToList();
             engagement.FeeComponents = fees[engagement.Guid!].OrderBy(fee => fee.SortOrder).ToList();
         }
-        var agreements = await LocalRows.QueryAsync(connection, null,
+        var agreements = await LocalRows.QueryAsync(connection, transaction,
             "SELECT * FROM FINANCE_AGREEMENT WHERE COALESCE(isDeleted, 0) = 0" + (guid is null ? "" : " AND guid = $guid COLLATE NOCASE") + " ORDER BY COALESCE(date, '') DESC, rowid DESC;",
             row => new Agreement
             {
@@ -85,7 +85,7 @@ public sealed class LocalFinanceService
                 DocumentType = row.Text("documentType") ?? "agreement", Currency = row.Text("currency") ?? "RUB", Description = row.Text("description"),
                 ParentGuid = row.Text("parentGuid"), CreatedAt = row.Long("created"), DenySync = row.Bool("denySync"), Usn = row.Long("usn") ?? -1,
             }, token, ("$guid", guid));
-        var titles = (await LocalRows.QueryAsync(connection, null, "SELECT guid, number, documentType, date FROM FINANCE_AGREEMENT;", row => new Agreement
+        var titles = (await LocalRows.QueryAsync(connection, transaction, "SELECT guid, number, documentType, date FROM FINANCE_AGREEMENT;", row => new Agreement
         {
             Guid = row.Str("guid"), Number = row.Str("number"), DocumentType = row.Text("documentType") ?? "agreement", Date = row.Date("date"),
         }, token)).ToDictionary(item => item.Guid, item => item.Title, StringComparer.OrdinalIgnoreCase);
@@ -288,7 +288,7 @@ public sealed class LocalFinanceService
         var guid = Guid.NewGuid().ToString();
         await LocalRows.WriteAsync(databasePath, async (connection, transaction, token) =>
         {
-            var agreement = (await LoadAgreementsAsync(connection, request.AgreementGuid, token)).FirstOrDefault()
+            var agreement = (await LoadAgreementsAsync(connection, request.AgreementGuid, token, transaction)).FirstOrDefault()
                 ?? throw new FinanceWriteException("Соглашение не найдено.");
             var fees = agreement.Engagements.SelectMany(item => item.FeeComponents).ToList();
             if (fees.Count == 0) throw new FinanceWriteException("Начислить можно только по соглашению с условиями оплаты.");
