@@ -394,7 +394,7 @@ public sealed class LocalCourtMonitoringService : IDisposable
         lock (_gate) _run?.Cancel();
     }
 
-    private async Task TickAsync()
+    internal async Task TickAsync()
     {
         if (Interlocked.Exchange(ref _ticking, 1) == 1) return;
         try
