@@ -192,11 +192,79 @@ public sealed class SoltedexStandIn
         return (201, new JsonObject { ["item"] = Store(resource, (JsonObject)body.DeepClone(), user).DeepClone() });
     }
 
+    /// <summary>
+    /// The money commands: a payment is posted, cancelled (its allocations go), allocated to a
+    /// charge of its payer within both remainders, or released from a charge; an invoice or act is
+    /// issued from a draft, an act signed once issued, either cancelled. Anything else is refused.
+    /// </summary>
     private (int, JsonNode) Command(StandInUser user, string resource, string guid, string command, JsonObject body)
     {
         if (!Resources.Contains(resource) || !Table(resource).TryGetValue(guid, out var record)) return (404, ErrorBody("not_found"));
-        return (422, ErrorBody("validation_failed", "command " + command));
+        var status = record["status"]?.GetValue<string>() ?? "draft";
+        var chargeGuid = body["charge"]?.GetValue<string>();
+        var allocations = Table("allocation").Values
+            .Where(item => item["payment"]?.GetValue<string>() == guid && item["is_deleted"]?.GetValue<bool>() != true
+                && (command == "cancel" || item["charge"]?.GetValue<string>() == chargeGuid)).ToList();
+        void Add(JsonObject target, string name, long delta) => target[name] = Long(target, name) + delta;
+        void Release()
+        {
+            foreach (var allocation in allocations)
+            {
+                var sum = Long(allocation, "sum");
+                allocation["is_deleted"] = true;
+                Store("allocation", allocation, user);
+                Add(record, "allocated_sum", -sum);
+                if (Table("charge").TryGetValue(allocation["charge"]!.GetValue<string>(), out var charge))
+                {
+                    Add(charge, "paid_sum", -sum);
+                    Store("charge", charge, user);
+                }
+            }
+        }
+        switch (resource, command)
+        {
+            case ("payment", "post") when status == "draft":
+                record["status"] = "posted";
+                break;
+            case ("payment", "cancel") when status != "cancelled":
+                Release();
+                record["status"] = "cancelled";
+                break;
+            case ("payment", "allocate") when status == "posted":
+                var amount = body["sum"]?.GetValue<long>() ?? 0;
+                var payer = record["credited_party"]?.GetValue<string>() ?? record["customer"]?.GetValue<string>();
+                if (chargeGuid is null || !Table("charge").TryGetValue(chargeGuid, out var target) || amount <= 0
+                    || amount > Long(record, "unallocated") || amount > Long(target, "outstanding") || target["payer"]?.GetValue<string>() != payer)
+                    return (422, ErrorBody("validation_failed", "allocate"));
+                Store("allocation", new JsonObject
+                {
+                    ["guid"] = body["allocation"]?.GetValue<string>() ?? System.Guid.NewGuid().ToString(),
+                    ["payment"] = guid, ["charge"] = chargeGuid, ["sum"] = amount, ["note"] = body["note"]?.DeepClone(),
+                }, user);
+                Add(record, "allocated_sum", amount);
+                Add(target, "paid_sum", amount);
+                Store("charge", target, user);
+                break;
+            case ("payment", "release") when allocations.Count > 0:
+                Release();
+                break;
+            case ("invoice" or "act", "issue") when status == "draft":
+                record["status"] = "issued";
+                break;
+            case ("act", "sign") when status == "issued":
+                record["status"] = "signed";
+                record["signed_at"] = DateTime.UtcNow.ToString("yyyy-MM-dd");
+                break;
+            case ("invoice" or "act", "cancel") when status != "cancelled":
+                record["status"] = "cancelled";
+                break;
+            default:
+                return (422, ErrorBody("validation_failed", "command " + command));
+        }
+        return (200, new JsonObject { ["item"] = Store(resource, record, user).DeepClone() });
     }
+
+    private static long Long(JsonObject record, string name) => record[name]?.GetValue<long>() ?? 0;
 
     /// <summary>
     /// Stamps a record with the next usn and the server-kept fields, and keeps it.
@@ -210,6 +278,11 @@ public sealed class SoltedexStandIn
         record["created_by"] ??= user.Guid;
         record["updated"] = now;
         record["updated_by"] = user.Guid;
+        // The server keeps a payment's and a charge's status and remainders.
+        if (resource is "payment" or "charge" or "invoice" or "act") record["status"] ??= resource == "charge" ? "active" : "draft";
+        if (resource == "payment")
+            record["unallocated"] = record["status"]!.GetValue<string>() == "cancelled" ? 0 : Long(record, "sum") - Long(record, "allocated_sum");
+        if (resource == "charge") record["outstanding"] = Long(record, "sum") - Long(record, "paid_sum");
         if (resource == "person")
         {
             var name = string.Join(' ', new[] { "last_name", "first_name", "second_name" }

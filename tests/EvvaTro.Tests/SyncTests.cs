@@ -145,4 +145,41 @@ public class SyncTests
         Assert.Equal(1, transport.Saves);
         Assert.Equal(1, await SoltedexSyncKit.PendingChangeCountAsync(a));
     }
+
+    [Fact]
+    public async Task MoneyCommandsOfABoundWorkspaceReachTheServerAfterTheirRecords()
+    {
+        using var temp = new TempFolder();
+        await using var server = await StandInServer.StartAsync(temp);
+        await using var db = await NewWorkspaceAsync(temp, "firm.dat");
+        var (client, account) = await BindAsync(server, db);
+        await SoltedexSyncKit.PullEverythingAsync(db, client);
+        await LocalWorkspace.Current.SwitchAsync(temp.File("firm.dat"), false, EvvaTro.Core.Monitoring.LocalCourtMonitoringService.Current, default, () => Task.CompletedTask);
+        var path = LocalWorkspace.Current.FilePath;
+        var finance = EvvaTro.Core.Finance.LocalFinanceService.Current;
+        var firm = await EvvaTro.Core.Contacts.LocalPersonService.Current.CreateAsync(
+            new EvvaTro.Core.Contacts.Person { Type = EvvaTro.Core.Contacts.PersonType.Organization, PublicName = "ООО Ромашка" }, account.Guid);
+        var fee = EvvaTro.Core.Finance.FeeComponent.CreateBlank();
+        fee.Amount = 50_000_00;
+        fee.Parties = [new() { Role = "creditor", PersonGuid = account.Guid }, new() { Role = "payer", PersonGuid = firm.Guid }];
+        var agreement = await finance.SaveAsync(new EvvaTro.Core.Finance.Agreement
+        {
+            Number = "1", Parties = [new() { Role = "provider", PersonGuid = account.Guid }, new() { Role = "client", PersonGuid = firm.Guid }],
+            Engagements = [new() { Title = "Сопровождение", FeeComponents = [fee] }],
+        }, account.Guid, path, isNew: true);
+        var charge = await finance.CreateChargeAsync(new EvvaTro.Core.Finance.ChargeCreateRequest { AgreementGuid = agreement.Guid, Title = "Аванс", Sum = 30_000_00 }, account.Guid, path);
+        var payment = await finance.SavePaymentAsync(new EvvaTro.Core.Finance.PaymentDraft
+            { Date = DateOnly.FromDateTime(DateTime.Today), Sum = 40_000_00, PayerGuid = firm.Guid, PayeeGuid = account.Guid }, account.Guid, path);
+        await finance.PostPaymentAsync(payment.Guid, account.Guid, path);
+        await finance.AllocateAsync(payment.Guid, charge.Guid, 30_000_00, null, account.Guid, path);
+        Assert.Equal(2L, await ScalarAsync(db, "SELECT COUNT(*) FROM SYNC_OUTBOX WHERE command IN ('post', 'allocate')"));
+
+        // The first push saves the records; the commands wait for them and go in the next.
+        await SoltedexSyncKit.PushChangesAsync(db, client);
+        await SoltedexSyncKit.PushChangesAsync(db, client);
+        Assert.Equal(0, await SoltedexSyncKit.PendingChangeCountAsync(db));
+        var onServer = (await client.FetchItemAsync(SyncResource.Payment, payment.Guid))!.Dictionary;
+        Assert.Equal(("posted", 30_000_00L, 10_000_00L), ((string)onServer["status"]!, Convert.ToInt64(onServer["allocated_sum"]), Convert.ToInt64(onServer["unallocated"])));
+        Assert.Equal(0L, Convert.ToInt64((await client.FetchItemAsync(SyncResource.Charge, charge.Guid))!.Dictionary["outstanding"]));
+    }
 }

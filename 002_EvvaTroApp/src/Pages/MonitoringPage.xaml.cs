@@ -216,7 +216,8 @@ public sealed partial class MonitoringPage : Page
 
     private async void New_Click(object sender, RoutedEventArgs e)
     {
-        await ShowRequestEditorAsync(null);
+        // The "по УИД" and "по параметрам" buttons carry the editor's kind index in their Tag.
+        await ShowRequestEditorAsync(null, sender is FrameworkElement { Tag: string tag } && int.TryParse(tag, out var kind) ? kind : 0);
     }
 
     private async void EditRequest_Click(object sender, RoutedEventArgs e)
@@ -235,7 +236,7 @@ public sealed partial class MonitoringPage : Page
         await ShowRequestEditorAsync(existing);
     }
 
-    private async Task<LocalMonitoringRequest?> ShowRequestEditorAsync(LocalMonitoringRequest? existing)
+    private async Task<LocalMonitoringRequest?> ShowRequestEditorAsync(LocalMonitoringRequest? existing, int newKind = 0)
     {
         // Returns null without a dialog while a run is in progress or when the page is not in a
         // visual tree.
@@ -255,7 +256,7 @@ public sealed partial class MonitoringPage : Page
             {
                 MonitoringRequestKind.Uid => 1,
                 MonitoringRequestKind.FilterSearch => 2,
-                _ => 0
+                _ => existing is null ? newKind : 0
             }
         };
 
