@@ -62,7 +62,6 @@ public sealed class DocumentVersion
     public string? FileName { get; set; }
     public string? Note { get; set; }
     public DateTimeOffset? CreatedAt { get; set; }
-    public string? CreatedBy { get; set; }
 }
 
 public sealed class DocumentList
@@ -122,7 +121,7 @@ public sealed class LocalDocumentService
                 "SELECT * FROM DOCUMENT_VERSION WHERE COALESCE(isDeleted, 0) = 0 ORDER BY number;", row => (Document: row.Str("documentGuid"), Version: new DocumentVersion
                 {
                     Guid = row.Str("guid"), Number = row.Int("number") ?? 0, FileName = row.Text("fileName"), Note = row.Text("note"),
-                    CreatedAt = row.Unix("created"), CreatedBy = row.Text("createdBy"),
+                    CreatedAt = row.Unix("created"),
                 }), token)).ToLookup(item => item.Document, item => item.Version, StringComparer.OrdinalIgnoreCase);
             var broken = 0;
             var items = await LocalRows.QueryAsync(connection, null, """

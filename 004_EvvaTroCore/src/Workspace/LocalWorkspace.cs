@@ -26,7 +26,7 @@ public sealed class LocalWorkspace
     public event EventHandler? PathChanged;
     public event EventHandler? DataChanged;
 
-    public static string DefaultPath =>
+    private static string DefaultPath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "EvvaTro", "EvvaTro.dat");
 
     private static string PreferencesFile => AppDataFolder.File("workspace.json");
