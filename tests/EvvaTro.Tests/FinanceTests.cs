@@ -81,7 +81,7 @@ public class FinanceTests
         var queue = new BillingQueueViewModel();
         await queue.LoadAsync();
         var ready = Assert.Single(queue.Items);
-        Assert.Equal([advance.Guid, claim.Guid], ready.ChargeGuids.Order());
+        Assert.Equal(new[] { advance.Guid, claim.Guid }.Order(), ready.ChargeGuids.Order());
         Assert.Equal(("40 000,00 ₽", "оплачено 30 000,00 ₽"), (queue.ReadyLabel, ready.PaidLabel));
     }
 

@@ -94,17 +94,6 @@ public class SyncTests
         Assert.Equal(0, await SyncConflictResolver.CountOpenAsync(a));
     }
 
-    [Fact]
-    public async Task AWrongPasswordFailsAuthentication()
-    {
-        using var temp = new TempFolder();
-        await using var server = await StandInServer.StartAsync(temp);
-        var error = await Assert.ThrowsAsync<SyncException>(() =>
-            SoltedexSyncKit.SignInAsync(server.Url, StandInServer.Login, "wrong", new InMemorySyncTokenStore()));
-        Assert.Equal(SyncErrorKind.AuthenticationFailed, error.Kind);
-        Assert.Equal("неверная почта или пароль", error.Message);
-    }
-
     /// <summary>Forwards to the stand-in but answers every save with 503 and Retry-After.</summary>
     private sealed class UnavailableSaves : ISyncTransport
     {

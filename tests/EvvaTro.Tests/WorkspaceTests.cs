@@ -1,3 +1,6 @@
+using EvvaTro.App.Services;
+using EvvaTro.App.ViewModels;
+using EvvaTro.Core.Contacts;
 using EvvaTro.Core.Monitoring;
 using EvvaTro.Core.Workspace;
 using Microsoft.Data.Sqlite;
@@ -98,6 +101,31 @@ public class WorkspaceTests
                 LocalCourtMonitoringService.Current, default, () => Task.CompletedTask));
         }
         Assert.False(File.Exists(temp.File("c.dat")));
+    }
+
+    [Fact]
+    public async Task TheAuthorChosenInSettingsAndTheThemeAreKept()
+    {
+        using var temp = new TempFolder();
+        var contacts = await CasesContactsTests.OpenWithAuthorAsync(temp);
+        await contacts.CreateAsync(new Person { Type = PersonType.Natural, LastName = "Волков", FirstName = "Борис" });
+        var colleague = contacts.Selected!;
+
+        // As SettingsPage does it, and as the profile reads it back from the file.
+        await AppSession.Current.SelectActorAsync(colleague.Guid);
+        Assert.Equal("Волков Борис", AppSession.Current.ProfileName);
+        await AppSession.Current.RefreshActorAsync();
+        Assert.Equal(colleague.Guid, AppSession.Current.CurrentPersonGuid);
+        // A card deleted since is no author of a personal file.
+        await contacts.DeleteAsync(colleague);
+        await AppSession.Current.RefreshActorAsync();
+        Assert.Equal(("Автор не выбран", ""), (AppSession.Current.ProfileName, AppSession.Current.AuditAuthor));
+
+        // As AppearanceSettingsPage sets it, and as the next start loads it from ui.json.
+        AppUiPreferences.Current.Theme = "Dark";
+        var next = new AppUiPreferences();
+        next.Load();
+        Assert.Equal("Dark", next.Theme);
     }
 
     [Theory]

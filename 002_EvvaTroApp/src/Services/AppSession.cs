@@ -44,20 +44,23 @@ public sealed partial class AppSession : ObservableObject
             await using var connection = WorkspaceSchema.Open(path);
             await connection.OpenAsync(token);
             var workspace = await SyncWorkspaceStore.LoadAsync(connection, token);
-            var actor = workspace?.State is SyncWorkspaceState.Bound or SyncWorkspaceState.Suspended ? workspace.PersonGuid : workspace?.ActorGuid;
+            var bound = workspace?.State is SyncWorkspaceState.Bound or SyncWorkspaceState.Suspended;
+            var actor = bound ? workspace!.PersonGuid : workspace?.ActorGuid;
             string? fullName = null, avatarUrl = null;
             if (!string.IsNullOrWhiteSpace(actor))
             {
                 await using var command = connection.CreateCommand();
                 command.CommandText = """
                     SELECT COALESCE(NULLIF(trim(fullName), ''), trim(COALESCE(lastName, '') || ' ' || COALESCE(firstName, '') || ' ' || COALESCE(secondName, ''))),
-                           avatarURL
+                           avatarURL, COALESCE(isDeleted, 0)
                       FROM PERSON_DATA WHERE guid = $guid COLLATE NOCASE;
                     """;
                 command.Parameters.AddWithValue("$guid", actor);
                 await using var reader = await command.ExecuteReaderAsync(token);
                 if (await reader.ReadAsync(token))
                 {
+                    // In a personal file, a card deleted since is no author, as the settings' list shows it.
+                    if (!bound && reader.GetInt64(2) != 0) return (null, null, null, workspace?.ServerUrl);
                     fullName = reader.IsDBNull(0) ? null : reader.GetString(0);
                     avatarUrl = reader.IsDBNull(1) ? null : reader.GetString(1);
                 }
