@@ -33,11 +33,11 @@ public class CasesContactsTests
     {
         using var temp = new TempFolder();
         var contacts = await OpenWithAuthorAsync(temp);
-        var (created, _) = await CreateCaseWithClientAsync(contacts);
+        var (created, client) = await CreateCaseWithClientAsync(contacts);
         Assert.Equal(2, contacts.Items.Count);
 
         var cases = new CasesViewModel();
-        await cases.CreateAsync(new CaseItem { Title = "Трудовой спор" }, null);
+        var labour = await cases.CreateAsync(new CaseItem { Title = "Трудовой спор" }, null);
         Assert.Equal(2, cases.Items.Count);
         Assert.Equal("2 дел", cases.StatusText);
         cases.SearchText = "ромашка";
@@ -63,6 +63,14 @@ public class CasesContactsTests
         Assert.Equal("Завершено", reread.StatusText);
         Assert.Equal(2, reread.Participants.Count);
         Assert.Single(reread.Events);
+
+        // The first client, set from the edit dialog, shows at once on the participants tab.
+        var labourCard = new CaseDetailViewModel();
+        await labourCard.LoadAsync(labour.Guid);
+        var raised = new List<string?>();
+        labourCard.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        await labourCard.SetClientAsync(client.Guid);
+        Assert.Contains(nameof(CaseDetailViewModel.ParticipantsListVisibility), raised);
     }
 
     [Fact]

@@ -71,6 +71,9 @@ public class FinanceTests
         Assert.Equal("signed", acts.Selected!.Status);
         await Assert.ThrowsAsync<FinanceWriteException>(() => new FinanceDocsViewModel(FinanceDocumentKind.Invoice).SaveDraftAsync(new FinanceDocumentDraft { ChargeGuids = [hearing.Guid] }, isNew: true));
 
+        // Money we paid out is no one's advance, not even its payee's.
+        await payments.SaveAsync(new PaymentDraft { Date = Today, Sum = 7_000_00, PayerGuid = AppSession.Current.CurrentPersonGuid, PayeeGuid = clientGuid }, isNew: true);
+        await payments.PostAsync(payments.Selected!.Payment.Guid);
         var receivables = new ReceivablesViewModel();
         await receivables.LoadAsync();
         var debtor = Assert.Single(receivables.Items);
@@ -83,6 +86,10 @@ public class FinanceTests
         var ready = Assert.Single(queue.Items);
         Assert.Equal(new[] { advance.Guid, claim.Guid }.Order(), ready.ChargeGuids.Order());
         Assert.Equal(("40 000,00 ₽", "оплачено 30 000,00 ₽"), (queue.ReadyLabel, ready.PaidLabel));
+        // Groups come by their earliest due date, not by the text of its label.
+        await agreements.CreateChargeAsync(new ChargeCreateRequest { AgreementGuid = agreement.Guid, Title = "Экспертиза", Sum = 7_000_00, DueDate = new DateOnly(Today.Year + 1, 1, 1), PayerGuid = AppSession.Current.CurrentPersonGuid });
+        await queue.LoadAsync();
+        Assert.Equal([$"до {Today.AddDays(-45):dd.MM.yyyy}", $"до 01.01.{Today.Year + 1}"], queue.Items.Select(row => row.DueLabel));
     }
 
     [Fact]

@@ -52,7 +52,9 @@ public class SyncRulesTests
         Assert.Null(SyncWorkspaceStore.NormalizeServerUrl("ftp://host"));
         Assert.Equal(SyncResource.Person, SyncResourcesCatalog.Parse("person"));
         Assert.Equal(SyncResource.Authority, SyncResourcesCatalog.Parse("attorneys"));
-        Assert.Null(SyncResourcesCatalog.Parse("inbox"));
+        // Calendar events and the inbox show case events, which come in the case feed; documents have no feed.
+        Assert.Equal((SyncResource.Case, SyncResource.Case), (SyncResourcesCatalog.Parse("events"), SyncResourcesCatalog.Parse("inbox")));
+        Assert.Null(SyncResourcesCatalog.Parse("documents"));
         Assert.Equal(SyncResource.Invoice, SyncResourcesCatalog.ForLocalTable("FINANCE_INVOICE"));
     }
 }

@@ -28,6 +28,10 @@ public class TasksTimeCalendarTests
         var done = reloaded.Items.Single(task => task.Guid == claim.Guid);
         Assert.True(done.IsDone);
         Assert.Equal("done", done.StoredGtdStatusCode);
+        // Moving a finished task to another bucket, as the task dialog does, opens it again.
+        TaskEdit.ApplyStatusChoice(done, true, GtdStatus.Next, null);
+        await reloaded.SaveAsync(done);
+        Assert.False(reloaded.Items.Single(task => task.Guid == claim.Guid).IsDone);
 
         reloaded.BucketCode = "waiting";
         Assert.Equal("Ждать ответа на претензию", Assert.Single(reloaded.Items).Caption);

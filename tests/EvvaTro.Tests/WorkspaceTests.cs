@@ -83,6 +83,10 @@ public class WorkspaceTests
             // The last path is what the next start restores.
             workspace.LoadPreferences();
             Assert.Equal(temp.File("b.dat"), workspace.FilePath);
+            // A last file moved away is not made again as an empty one.
+            SqliteConnection.ClearAllPools();
+            File.Delete(temp.File("b.dat"));
+            await Assert.ThrowsAsync<FileNotFoundException>(() => workspace.EnsureReadyAsync(default));
         }
         finally
         {

@@ -10,7 +10,7 @@ using Windows.System;
 
 namespace EvvaTro.App.Controls;
 
-public sealed partial class QuickOpenPalette : UserControl
+public sealed partial class QuickOpenPalette
 {
     public event EventHandler<SearchRow>? Activated;
     public event EventHandler? Dismissed;

@@ -363,10 +363,12 @@ internal static class PaymentDialogs
             _hint = new TextBlock { TextWrapping = TextWrapping.Wrap, Style = (Style)Application.Current.Resources["CaptionTextBlockStyle"] };
             _error = new TextBlock { Foreground = (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources["SystemFillColorCriticalBrush"], TextWrapping = TextWrapping.Wrap };
 
-            // Only active charges of this payment's payer that still have a remaining amount are
-            // offered. When the payment has no customer, charges of any payer are offered.
+            // Only active charges of the party whose debt this payment settles (its credited party,
+            // else its payer) that still have a remaining amount are offered. When the payment has
+            // neither, charges of any payer are offered.
+            var debtor = payment.CreditedPartyGuid ?? payment.CustomerGuid;
             _candidates = charges.Where(item => item.Status == "active" && item.State != "paid" &&
-                    item.Remaining > 0 && (payment.CustomerGuid is null || AgreementRules.SameGuid(item.PayerGuid, payment.CustomerGuid)))
+                    item.Remaining > 0 && (debtor is null || AgreementRules.SameGuid(item.PayerGuid, debtor)))
                 .OrderBy(item => item.DueDate ?? DateOnly.MaxValue).ToList();
             _charge = new DialogSuggest("Начисление", _candidates.Select(item => (item.Guid, $"{item.Title} — {FinanceMoney.Format(item.Remaining)}")),
                 _candidates.Count == 1 ? _candidates[0].Guid : null, "выберите долг");

@@ -284,6 +284,7 @@ public sealed partial class CaseDetailViewModel : ObservableObject
         if (reloaded is not null)
         {
             Apply(reloaded);
+            NotifyVisibilities();
         }
     }
 

@@ -123,8 +123,10 @@ public static class PersonAvatars
     /// <summary>The first letters of the first two words, upper-cased; "?" for a blank name.</summary>
     public static string Initials(string name)
     {
-        var words = (name ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Where(word => char.IsLetterOrDigit(word[0])).ToList();
-        return words.Count == 0 ? "?" : string.Concat(words.Take(2).Select(word => char.ToUpper(word[0], CultureInfo.CurrentCulture)));
+        // Each word gives its first letter or digit, so a quoted «Вектор» gives «В»; punctuation alone gives nothing.
+        var letters = (name ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)
+            .Select(word => word.FirstOrDefault(char.IsLetterOrDigit)).Where(letter => letter != default).ToList();
+        return letters.Count == 0 ? "?" : string.Concat(letters.Take(2).Select(letter => char.ToUpper(letter, CultureInfo.CurrentCulture)));
     }
 
     /// <summary>A colour from a fixed palette, the same for the same name.</summary>

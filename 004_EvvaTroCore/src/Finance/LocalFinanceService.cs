@@ -689,7 +689,7 @@ public sealed class LocalFinanceService
         {
             var today = DateOnly.FromDateTime(DateTime.Today);
             var charges = (await LoadChargesAsync(connection, null, " AND c.status = 'active'", null, token)).Where(item => item.Remaining > 0).ToList();
-            var payments = (await LoadPaymentsAsync(connection, null, null, token)).Where(item => item.Status == "posted" && item.Unallocated > 0).ToList();
+            var payments = (await LoadPaymentsAsync(connection, null, null, token)).Where(item => item.Status == "posted" && item.Direction != "out" && item.Unallocated > 0).ToList();
             var people = await PeopleAsync(connection, token);
             var clients = charges.Select(item => item.PayerGuid ?? "").Concat(payments.Select(item => item.CreditedPartyGuid ?? item.CustomerGuid ?? ""))
                 .Where(guid => guid.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase);
@@ -727,6 +727,7 @@ public sealed class LocalFinanceService
         {
             var charges = await LoadChargesAsync(connection, null, " AND c.status = 'active' AND c.invoiceGuid IS NULL", null, token);
             return charges.GroupBy(item => (Agreement: item.AgreementGuid ?? "", Payer: item.PayerGuid ?? ""))
+                .OrderBy(group => group.Min(item => item.DueDate) ?? DateOnly.MaxValue)
                 .Select(group =>
                 {
                     var items = group.ToList();
@@ -743,8 +744,7 @@ public sealed class LocalFinanceService
                         DateLabel = Labels.Date(items.Min(item => item.CreatedAt is { } created ? DateOnly.FromDateTime(created.LocalDateTime) : (DateOnly?)null)),
                         DueLabel = due is null ? "срок не задан" : "до " + Labels.Date(due),
                     };
-                })
-                .OrderBy(row => row.DueLabel).ToList();
+                }).ToList();
         }, cancellationToken);
 
     // ---------------------------------------------------------------- shared

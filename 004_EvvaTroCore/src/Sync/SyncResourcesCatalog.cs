@@ -40,6 +40,8 @@ public static class SyncResourcesCatalog
         ["acts"] = SyncResource.Act, ["payments"] = SyncResource.Payment, ["attorneys"] = SyncResource.Authority,
         ["monitoring"] = SyncResource.MonitoringCase, ["monitoring-requests"] = SyncResource.MonitoringRequest,
         ["receivables"] = SyncResource.Charge, ["billing"] = SyncResource.Charge,
+        // Calendar events and the inbox show CASE_EVENT rows, which come with the case feed.
+        ["events"] = SyncResource.Case, ["inbox"] = SyncResource.Case,
     };
 
     public static IReadOnlyList<SyncResource> PullOrder { get; } = Resources.Select(item => item.Resource).ToArray();

@@ -101,6 +101,8 @@ public static class TaskEdit
         if (!chosen) return;
         item.GtdStatus = value;
         item.StoredGtdStatusCode = code ?? GtdStatusOption.Find(value)?.Code;
+        // Any status but done reopens a completed task.
+        if (value != GtdStatus.Done && item.TaskComplete >= 100) item.TaskComplete = 0;
     }
 
     public static string? CaseLink(string? original, string? selected, bool chosen) => chosen ? selected : original;

@@ -51,11 +51,12 @@ public sealed class LocalWorkspace
     }
 
     /// <summary>
-    /// Opens or creates the file at FilePath and creates or completes its schema.
+    /// Opens the file at FilePath and creates or completes its schema. Only the default file is
+    /// created here: a last file that was moved away gives «Файл базы не найден».
     /// </summary>
     public async Task EnsureReadyAsync(CancellationToken cancellationToken)
     {
-        await OpenAsync(FilePath, create: true, cancellationToken).ConfigureAwait(false);
+        await OpenAsync(FilePath, create: FilePath == DefaultPath, cancellationToken).ConfigureAwait(false);
         Interlocked.Increment(ref _generation);
     }
 
