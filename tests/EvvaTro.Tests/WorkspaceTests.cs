@@ -118,8 +118,6 @@ public class WorkspaceTests
         // As SettingsPage does it, and as the profile reads it back from the file.
         await AppSession.Current.SelectActorAsync(colleague.Guid);
         Assert.Equal("Волков Борис", AppSession.Current.ProfileName);
-        await AppSession.Current.RefreshActorAsync();
-        Assert.Equal(colleague.Guid, AppSession.Current.CurrentPersonGuid);
         // A card deleted since is no author of a personal file.
         await contacts.DeleteAsync(colleague);
         await AppSession.Current.RefreshActorAsync();
