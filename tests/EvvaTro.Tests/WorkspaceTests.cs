@@ -1,6 +1,7 @@
 using EvvaTro.App.Services;
 using EvvaTro.App.ViewModels;
 using EvvaTro.Core.Contacts;
+using EvvaTro.Core.Dashboard;
 using EvvaTro.Core.Monitoring;
 using EvvaTro.Core.Workspace;
 using Microsoft.Data.Sqlite;
@@ -86,6 +87,10 @@ public class WorkspaceTests
             // A last file moved away is not made again as an empty one.
             SqliteConnection.ClearAllPools();
             File.Delete(temp.File("b.dat"));
+            await Assert.ThrowsAsync<FileNotFoundException>(() => workspace.EnsureReadyAsync(default));
+            // The dashboard's read behind the failed start makes no empty file in its place.
+            await Assert.ThrowsAsync<SqliteException>(() => LocalDashboardService.Current.LoadAsync(7, default));
+            Assert.False(File.Exists(temp.File("b.dat")));
             await Assert.ThrowsAsync<FileNotFoundException>(() => workspace.EnsureReadyAsync(default));
         }
         finally

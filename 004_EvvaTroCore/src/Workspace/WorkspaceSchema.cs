@@ -147,11 +147,12 @@ public static class WorkspaceSchema
 
     /// <summary>
     /// A connection to the workspace file, not yet opened; the caller opens and disposes it.
+    /// Only create makes a missing file; otherwise opening one fails.
     /// </summary>
-    public static SqliteConnection Open(string path) => new(new SqliteConnectionStringBuilder
+    public static SqliteConnection Open(string path, bool create = false) => new(new SqliteConnectionStringBuilder
     {
         DataSource = path,
-        Mode = SqliteOpenMode.ReadWriteCreate,
+        Mode = create ? SqliteOpenMode.ReadWriteCreate : SqliteOpenMode.ReadWrite,
         DefaultTimeout = 30,
         Pooling = false,
     }.ToString());
@@ -161,7 +162,7 @@ public static class WorkspaceSchema
     /// </summary>
     public static async Task EnsureAsync(string path, CancellationToken cancellationToken = default)
     {
-        await using var connection = Open(path);
+        await using var connection = Open(path, create: true);
         await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
         await EnsureAsync(connection, cancellationToken).ConfigureAwait(false);
     }
