@@ -57,7 +57,11 @@ public sealed partial class CaseDetailPage : Page
     {
         // Workspace events can be raised away from the UI thread, so the reload runs on this
         // page's dispatcher. If the queue refuses the work, the reload is skipped without notice.
-        _ = DispatcherQueue.TryEnqueue(async () => await Vm.ReloadAsync());
+        _ = DispatcherQueue.TryEnqueue(async () =>
+        {
+            await Vm.ReloadAsync();
+            UpdateSyncAction();
+        });
     }
 
 
