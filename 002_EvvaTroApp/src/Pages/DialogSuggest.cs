@@ -83,7 +83,7 @@ internal sealed class DialogSuggest
         var query = args.QueryText?.Trim() ?? "";
         // Submitting free text picks the first entry whose name contains it, in list order, so
         // partial text can still select something.
-        var exact = Filter(query).FirstOrDefault();
+        var exact = query.Length == 0 ? null : Filter(query).FirstOrDefault();
         if (exact is null) SetGuid("", null);
         else SetGuid(exact.Guid, exact.Name);
     }
