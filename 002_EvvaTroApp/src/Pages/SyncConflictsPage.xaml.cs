@@ -92,6 +92,9 @@ public sealed partial class SyncConflictsPage : Page
         if (RejectedList.SelectedItem is not RejectedEditRow row) return;
         try
         {
+            // Operation ids are only meaningful in the file the lists were read from.
+            if (_loadedPath != LocalWorkspace.Current.FilePath)
+                throw new InvalidOperationException("База изменилась. Обновите список отклонённых правок.");
             await SyncCoordinator.Current.DiscardRejectedAsync(row.OperationId);
             await ReloadAsync();
         }
