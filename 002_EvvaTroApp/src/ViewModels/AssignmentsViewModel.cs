@@ -99,10 +99,11 @@ public sealed partial class AssignmentsViewModel : ObservableObject
             contextChanged = true;
         }
         // Each changed property above already runs ApplyFilter through its change handler, and the
-        // first of those passes takes the preferred guid. When nothing changed, the filter has to
-        // run here so the selection still moves.
-        if (!contextChanged)
-            ApplyFilter();
+        // first of those passes takes the preferred guid. The guid is set again and the filter runs
+        // once more here, so the selection is made with the final search, scope and status.
+        if (contextChanged)
+            _preferredGuid = guid;
+        ApplyFilter();
     }
 
     public async Task AcceptAsync(AssignmentItem item) => await MutateAsync(() => _assignments.AcceptAsync(item.Guid, RequireActor(), item.Status, databasePath: LocalWorkspace.Current.FilePath));
