@@ -111,6 +111,7 @@ public sealed partial class AttorneyViewModel : ObservableObject
         }
         if (StatusFilter is not null)
         {
+            _preferredGuid = guid;
             StatusFilter = null;
             didFilter = true;
         }
