@@ -94,7 +94,7 @@ public sealed partial class PaymentsViewModel : ObservableObject {
             // StatusText is overwritten by the next ApplyFilter.
             StatusText = "Платёж не записан";
         } finally {
-            IsBusy = false;
+            if (token == _loadCancellation.Token) { IsBusy = false; }
             OnPropertyChanged(nameof(ErrorVisibility));
             OnPropertyChanged(nameof(CanAdd));
         }
@@ -132,7 +132,7 @@ public sealed partial class PaymentsViewModel : ObservableObject {
             ErrorText = ex.Message;
             StatusText = "Платёж не удалён";
         } finally {
-            IsBusy = false;
+            if (token == _loadCancellation.Token) { IsBusy = false; }
             OnPropertyChanged(nameof(ErrorVisibility));
             OnPropertyChanged(nameof(CanAdd));
         }
@@ -165,7 +165,7 @@ public sealed partial class PaymentsViewModel : ObservableObject {
             _all.Clear();
             ApplyFilter();
         } finally {
-            IsBusy = false;
+            if (token == _loadCancellation.Token) { IsBusy = false; }
             OnPropertyChanged(nameof(ErrorVisibility));
             OnPropertyChanged(nameof(CanAdd));
         }
