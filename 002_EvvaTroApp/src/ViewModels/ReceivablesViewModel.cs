@@ -147,7 +147,10 @@ public sealed partial class ReceivablesViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            if (_loadCancellation.Token == token)
+            {
+                IsBusy = false;
+            }
             // Empty shows only without rows and without an error; the visibilities are recomputed
             // after cancellation too, from whatever the collections hold.
             EmptyVisibility = Items.Count == 0 && string.IsNullOrWhiteSpace(ErrorText)
