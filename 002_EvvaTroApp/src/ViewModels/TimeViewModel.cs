@@ -106,6 +106,7 @@ public sealed partial class TimeViewModel : ObservableObject
 
         if (!string.Equals(PeriodCode, "all", StringComparison.OrdinalIgnoreCase))
         {
+            _preferredGuid = guid;
             PeriodCode = "all";
             hadFilter = true;
         }
