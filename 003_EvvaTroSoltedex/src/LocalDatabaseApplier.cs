@@ -205,9 +205,9 @@ VALUES ($kind, $guid, $reason, $usn, $now, $now);
         var hasDirtyChildren = !replaceLocalEdits && state is not null && await SyncFieldMerge.HasDirtyChildrenAsync(connection, transaction, mapping, item.Guid, cancellationToken).ConfigureAwait(false);
         if (!replaceLocalEdits && state is { } liveState && (liveState.Changed || hasDirtyChildren))
         {
-            if (!liveState.IsDeleted)
+            if (liveState.IsDeleted)
             {
-                // With dirty child rows on a live record nothing is merged; the server version is
+                // With dirty child rows on a deleted record nothing is merged; the server version is
                 // kept as a conflict and the local data stays untouched.
                 if (hasDirtyChildren)
                 {

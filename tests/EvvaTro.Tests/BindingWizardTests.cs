@@ -59,11 +59,12 @@ public class BindingWizardTests
         Assert.Equal(serverFirmGuid, await SyncTests.ScalarAsync(workspace, "SELECT personGuid FROM CASE_PERSON WHERE guid = 'local-cp'"));
         // The case went up in the first exchange.
         Assert.NotNull(await seeder.FetchItemAsync(SyncResource.Case, "local-case"));
-        // The linked firm took the server's revision and sent its local edits on top of it.
-        Assert.Empty(await SyncConflictResolver.ListOpenAsync(workspace));
-        Assert.Equal("Ромашка", (await seeder.FetchItemAsync(SyncResource.Person, serverFirmGuid))!.Dictionary["public_name"]);
-        Assert.Equal(0, SyncCoordinator.Current.PendingChanges);
-        Assert.EndsWith("Синхронизация завершена.", wizard.ResultText);
+        // The linked firm has no shared baseline with the server's newer revision, so its local
+        // edits wait as a conflict instead of overwriting the server's fields.
+        Assert.Equal(serverFirmGuid, Assert.Single(await SyncConflictResolver.ListOpenAsync(workspace)).EntityGuid);
+        Assert.Equal("ООО Ромашка", (await seeder.FetchItemAsync(SyncResource.Person, serverFirmGuid))!.Dictionary["public_name"]);
+        Assert.Equal(1, SyncCoordinator.Current.PendingChanges);
+        Assert.EndsWith("Конфликтов: 1. Отклонено: 0.", wizard.ResultText);
     }
 
     [Fact]

@@ -92,6 +92,17 @@ public class SyncTests
         await SyncConflictResolver.ResolveAsync(a, conflict.Id, keepMine: false);
         Assert.Equal("Из Б", await ScalarAsync(a, "SELECT description FROM CASE_DATA WHERE guid = $g", ("$g", caseGuid)));
         Assert.Equal(0, await SyncConflictResolver.CountOpenAsync(a));
+
+        // A's edit of one field meets B's newer edit of another on A's pull: both are merged, and A's
+        // push keeps B's field.
+        await SyncBase.CaptureAsync(a, null, "CASE_DATA", caseGuid, default);
+        await ScalarAsync(a, "UPDATE CASE_DATA SET title = 'Из А', isChanged = 1 WHERE guid = $g", ("$g", caseGuid));
+        await ScalarAsync(b, "UPDATE CASE_DATA SET description = 'Снова из Б', isChanged = 1 WHERE guid = $g", ("$g", caseGuid));
+        await SoltedexSyncKit.PushChangesAsync(b, clientB);
+        await SoltedexSyncKit.PullEverythingAsync(a, clientA);
+        await SoltedexSyncKit.PushChangesAsync(a, clientA);
+        var merged = (await clientA.FetchItemAsync(SyncResource.Case, caseGuid))!.Dictionary;
+        Assert.Equal(("Из А", "Снова из Б"), (merged["title"], merged["description"]));
     }
 
     /// <summary>Forwards to the stand-in but answers every save with 503 and Retry-After.</summary>
