@@ -249,9 +249,9 @@ public static class SoltedexSyncKit
                 (SELECT COUNT(*) FROM TASK_DATA WHERE COALESCE(isDeleted, 0) = 0) +
                 (SELECT COUNT(*) FROM PERSON_DATA WHERE COALESCE(isDeleted, 0) = 0);
             """;
-        // The result is true only for more than one live record across the three tables; a single
-        // record, e.g. 1 case and 0 others, counts as no data.
-        return Convert.ToInt32(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false), CultureInfo.InvariantCulture) > 1;
+        // The result is true for at least one live record across the three tables; a single
+        // record, e.g. 1 case and 0 others, counts as data.
+        return Convert.ToInt32(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false), CultureInfo.InvariantCulture) > 0;
     }
 
     public static SqliteConnection OpenWorkspace(string path)
