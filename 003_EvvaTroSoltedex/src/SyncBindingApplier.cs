@@ -88,7 +88,7 @@ public static class SyncBindingApplier
         {
             await using var discard = connection.CreateCommand();
             discard.Transaction = transaction;
-            discard.CommandText = "DELETE FROM " + SqliteSync.Quote(table) + " WHERE guid = $local;";
+            discard.CommandText = "DELETE FROM " + SqliteSync.Quote(table) + " WHERE guid = $local COLLATE NOCASE;";
             discard.Parameters.AddWithValue("$local", localGuid);
             await discard.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
             return changed;
@@ -100,7 +100,7 @@ public static class SyncBindingApplier
         // it is pushed again under the server key.
         replace.CommandText = "UPDATE " + SqliteSync.Quote(table) + @"
    SET guid = $server, usn = $usn, isChanged = 2
- WHERE guid = $local;";
+ WHERE guid = $local COLLATE NOCASE;";
         replace.Parameters.AddWithValue("$server", serverGuid);
         replace.Parameters.AddWithValue("$usn", -1);
         replace.Parameters.AddWithValue("$local", localGuid);
