@@ -78,9 +78,9 @@ public sealed class SyncHttpClient
                     cancellationToken).ConfigureAwait(false);
                 return;
             }
-            catch (SyncException)
+            catch (SyncException ex) when (!ex.IsRetryable)
             {
-                // Any failure of the refresh grant drops the refresh token, so the next attempt
+                // A non-retryable failure of the refresh grant drops the refresh token, so the next attempt
                 // goes through the credentials and a rejected token is not sent again.
                 _tokens.RefreshToken = null;
             }
@@ -238,6 +238,8 @@ public sealed class SyncHttpClient
         };
         request.Headers["Content-Type"] = "application/x-www-form-urlencoded";
         var response = await _transport.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        if (response.StatusCode is >= 500 and <= 599)
+            throw MapError(response, cursorRequest: false);
         if (response.StatusCode != 200)
             throw SyncException.Authentication(AuthenticationErrorText(response));
         var root = SyncJson.Parse(response.Body);

@@ -105,15 +105,17 @@ public class SyncTests
         Assert.Equal(("Из А", "Снова из Б"), (merged["title"], merged["description"]));
     }
 
-    /// <summary>Forwards to the stand-in but answers every save with 503 and Retry-After.</summary>
+    /// <summary>Forwards to the stand-in but answers every save, and a token refresh while RefreshDown, with 503 and Retry-After.</summary>
     private sealed class UnavailableSaves : ISyncTransport
     {
         private readonly HttpClientSyncTransport _inner = new(null);
         public int Saves;
+        public bool RefreshDown;
 
         public Task<SyncHttpResponse> SendAsync(SyncHttpRequest request, CancellationToken cancellationToken)
         {
-            if (request.Method != "POST" || request.Url.AbsolutePath.EndsWith("/token")) return _inner.SendAsync(request, cancellationToken);
+            var refresh = RefreshDown && Encoding.UTF8.GetString(request.Body ?? []).Contains("grant_type=refresh_token");
+            if (!refresh && (request.Method != "POST" || request.Url.AbsolutePath.EndsWith("/token"))) return _inner.SendAsync(request, cancellationToken);
             Saves++;
             return Task.FromResult(new SyncHttpResponse
             {
@@ -144,6 +146,17 @@ public class SyncTests
         await SoltedexSyncKit.PushChangesAsync(a, client);
         Assert.Equal(1, transport.Saves);
         Assert.Equal(1, await SoltedexSyncKit.PendingChangeCountAsync(a));
+
+        // A 503 on a token refresh is temporary: a client without a password keeps its refresh token.
+        var tokens = new InMemorySyncTokenStore();
+        await SoltedexSyncKit.SignInAsync(server.Url, StandInServer.Login, StandInServer.Password, tokens);
+        tokens.AccessToken = null;
+        var noPassword = SoltedexSyncKit.CreateClient(server.Url, StandInServer.Login, "", tokens, transport);
+        transport.RefreshDown = true;
+        Assert.True((await Assert.ThrowsAsync<SyncException>(() => noPassword.AuthorizeIfNeededAsync())).IsRetryable);
+        transport.RefreshDown = false;
+        await noPassword.AuthorizeIfNeededAsync();
+        Assert.NotNull(tokens.AccessToken);
     }
 
     [Fact]
