@@ -98,8 +98,8 @@ public sealed partial class AgreementsViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            // The finally block still runs here and on the early return above, so IsBusy is reset
-            // even for a cancelled load.
+            // The finally block still runs here and on the early return above; it resets IsBusy
+            // unless a newer load has replaced this one.
             return;
         }
         catch (Exception ex)
@@ -113,7 +113,10 @@ public sealed partial class AgreementsViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            if (_loadCancellation.Token == token)
+            {
+                IsBusy = false;
+            }
             OnPropertyChanged(nameof(ErrorVisibility));
             OnPropertyChanged(nameof(CanMutate));
         }
