@@ -67,7 +67,7 @@ public sealed partial class AssignmentsViewModel : ObservableObject
             _all.Clear();
             ApplyFilter();
         }
-        finally { IsBusy = false; OnPropertyChanged(nameof(ErrorVisibility)); }
+        finally { if (_loadCancellation.Token == token) IsBusy = false; OnPropertyChanged(nameof(ErrorVisibility)); }
     }
 
     public void Cancel() => _loadCancellation.Cancel();
