@@ -84,7 +84,10 @@ public sealed partial class AttorneyViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            if (_loadCancellation.Token == token)
+            {
+                IsBusy = false;
+            }
             // ErrorVisibility, CanMutate and CanEdit are computed properties with no generated
             // notification, so they are raised here once IsBusy and ErrorText have settled.
             OnPropertyChanged(nameof(ErrorVisibility));
