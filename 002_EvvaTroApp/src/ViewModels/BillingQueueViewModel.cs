@@ -115,7 +115,10 @@ public sealed partial class BillingQueueViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            if (_loadCancellation.Token == token)
+            {
+                IsBusy = false;
+            }
             // Empty shows only when there are no rows and no error, so the empty and error states
             // never show together.
             EmptyVisibility = Items.Count == 0 && string.IsNullOrWhiteSpace(ErrorText)
