@@ -178,8 +178,8 @@ public sealed partial class CaseDetailViewModel : ObservableObject
 
             var loaded = await _cases.GetAsync(guid, token);
             // A query can return normally after cancellation instead of throwing. This check keeps
-            // a superseded result from reaching Apply, and the finally block still clears IsBusy
-            // and re-raises the visibilities.
+            // a superseded result from reaching Apply; the finally block leaves IsBusy to the newer
+            // load and re-raises the visibilities.
             if (token.IsCancellationRequested)
             {
                 return;
@@ -225,8 +225,8 @@ public sealed partial class CaseDetailViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            // A cancelled load changes no displayed state. IsBusy and the visibility notifications
-            // are still reset in finally.
+            // A cancelled load changes no displayed state. The visibility notifications are still
+            // raised in finally.
             return;
         }
         catch (Exception ex)
@@ -238,7 +238,10 @@ public sealed partial class CaseDetailViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            if (_loadCancellation.Token == token)
+            {
+                IsBusy = false;
+            }
             // The Visibility and Has* properties are computed from collections and flags that
             // raise no change notification for them. Without this call the bindings keep their
             // values from before the load.
