@@ -98,7 +98,10 @@ public sealed partial class DashboardViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            if (_loadCancellation.Token == token)
+            {
+                IsBusy = false;
+            }
             // ErrorVisibility is computed from ErrorText and has no change notification of its
             // own, so it is raised here after each attempt.
             OnPropertyChanged(nameof(ErrorVisibility));
