@@ -115,7 +115,10 @@ public sealed partial class DocumentsViewModel : ObservableObject
         {
             // These properties are raised by hand because CanMutate and the rest depend on IsBusy
             // and the actor, which are not generated properties of this class.
-            IsBusy = false;
+            if (_loadCancellation.Token == token)
+            {
+                IsBusy = false;
+            }
             OnPropertyChanged(nameof(ErrorVisibility));
             OnPropertyChanged(nameof(CanMutate));
             OnPropertyChanged(nameof(CanEdit));
