@@ -89,7 +89,7 @@ public sealed partial class InboxViewModel : ObservableObject {
             _all.Clear();
             ApplyFilter();
         } finally {
-            IsBusy = false;
+            if (_loadCancellation.Token == token) { IsBusy = false; }
             OnPropertyChanged(nameof(ErrorVisibility));
             // CanMutate depends on IsBusy and the session actor, neither of which raises change
             // notifications for it.
