@@ -59,7 +59,7 @@ public sealed partial class TasksViewModel : ObservableObject {
       _all.Clear();
       ApplyFilter();
     } finally {
-      IsBusy = false;
+      if (_loadCancellation.Token == token) { IsBusy = false; }
       // ErrorVisibility is computed from ErrorText, so it needs its own notification here.
       OnPropertyChanged(nameof(ErrorVisibility));
     }
