@@ -73,7 +73,7 @@ public sealed partial class TemplatesViewModel : ObservableObject
         catch (OperationCanceledException)
         {
             // A cancelled load is superseded, not failed: ErrorText and StatusText stay as they
-            // are. The finally block still clears IsBusy.
+            // are. The finally block leaves IsBusy to the newer load.
             return;
         }
         catch (Exception ex)
@@ -90,7 +90,10 @@ public sealed partial class TemplatesViewModel : ObservableObject
         {
             // CanMutate depends on IsBusy and on the actor refreshed above, and neither raises a
             // change notice for the derived flags, so they are raised here by hand.
-            IsBusy = false;
+            if (_loadCancellation.Token == token)
+            {
+                IsBusy = false;
+            }
             OnPropertyChanged(nameof(ErrorVisibility));
             OnPropertyChanged(nameof(CanMutate));
             OnPropertyChanged(nameof(HasSelection));
