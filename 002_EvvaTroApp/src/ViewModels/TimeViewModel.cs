@@ -61,8 +61,7 @@ public sealed partial class TimeViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            // A superseded load leaves IsBusy and the list to the load that replaced it, though
-            // the finally still clears IsBusy.
+            // A superseded load leaves IsBusy and the list to the load that replaced it.
             return;
         }
         catch (Exception ex)
@@ -76,7 +75,10 @@ public sealed partial class TimeViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            if (_loadCancellation.Token == token)
+            {
+                IsBusy = false;
+            }
             // ErrorVisibility is computed from ErrorText, so it has to be raised by hand.
             OnPropertyChanged(nameof(ErrorVisibility));
         }
