@@ -146,11 +146,13 @@ public sealed partial class DocumentsViewModel : ObservableObject
         }
         if (DirectionFilter is not null)
         {
+            _preferredGuid = guid;
             DirectionFilter = null;
             hadFilter = true;
         }
         if (StatusFilter is not null)
         {
+            _preferredGuid = guid;
             StatusFilter = null;
             hadFilter = true;
         }
