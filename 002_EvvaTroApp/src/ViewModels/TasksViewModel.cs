@@ -71,8 +71,8 @@ public sealed partial class TasksViewModel : ObservableObject {
     _preferredGuid = guid;
     bool filterChanged = false;
     if (SearchText.Length > 0) { SearchText = ""; filterChanged = true; }
-    if (BucketCode is not null) { BucketCode = null; filterChanged = true; }
-    if (OverdueOnly) { OverdueOnly = false; filterChanged = true; }
+    if (BucketCode is not null) { _preferredGuid = guid; BucketCode = null; filterChanged = true; }
+    if (OverdueOnly) { _preferredGuid = guid; OverdueOnly = false; filterChanged = true; }
     // With no filter field changed, nothing triggers ApplyFilter, so it runs here to apply the
     // preferred GUID; otherwise each cleared field's change handler re-filters and consumes it.
     if (!filterChanged) ApplyFilter();
