@@ -122,6 +122,7 @@ public sealed partial class TemplatesViewModel : ObservableObject
         }
         if (CategoryFilter is not null)
         {
+            _preferredGuid = guid;
             CategoryFilter = null;
             changed = true;
         }
