@@ -1,249 +1,247 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using EvvaTro.App.Services;
-using EvvaTro.Core.Clients;
+using EvvaTro.Core.Contacts;
 using EvvaTro.Core.Finance;
+using EvvaTro.Core.Sync;
 using EvvaTro.Core.Workspace;
 using Microsoft.UI.Xaml;
 
 namespace EvvaTro.App.ViewModels;
 
-public sealed partial class PaymentsViewModel : ObservableObject {
-    private readonly LocalPaymentService _payments;
+public sealed partial class PaymentsViewModel : ObservableObject
+{
+    private readonly LocalFinanceService _finance = LocalFinanceService.Current;
     private readonly List<PaymentRow> _all = [];
     private CancellationTokenSource _loadCancellation = new();
-
+    private IReadOnlyDictionary<string, string> _pending = new Dictionary<string, string>();
+    [ObservableProperty] private PaymentRow? selected;
+    [ObservableProperty] private string searchText = "";
+    [ObservableProperty] private string statusFilter = "";
+    [ObservableProperty] private string statusText = "Загрузка…";
+    [ObservableProperty] private bool isBusy;
+    [ObservableProperty] private string? errorText;
     public ObservableCollection<PaymentRow> Items { get; } = [];
-
-    [ObservableProperty]
-    public partial string SearchText { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string StatusText { get; set; } = "Загрузка…";
-
-    [ObservableProperty]
-    public partial bool IsBusy { get; set; }
-
-    [ObservableProperty]
-    public partial string? ErrorText { get; set; }
-
-    public Visibility ListVisibility { get; private set; }
-
     public Visibility EmptyVisibility { get; private set; } = Visibility.Collapsed;
+    public Visibility ListVisibility { get; private set; } = Visibility.Collapsed;
+    public Visibility ErrorVisibility => string.IsNullOrWhiteSpace(ErrorText) ? Visibility.Collapsed : Visibility.Visible;
+    public bool CanMutate => AppSession.Current.HasActor && !IsBusy;
+    public bool CanEdit => CanMutate && Selected?.Payment.IsEditable == true;
+    public bool CanPost => CanMutate && Selected is { } payment && !_pending.ContainsKey(payment.Guid) && string.Equals(payment.Status, "draft", StringComparison.OrdinalIgnoreCase);
+    public bool CanAllocate => CanMutate && Selected is { } payment && !_pending.ContainsKey(payment.Guid) && string.Equals(payment.Status, "posted", StringComparison.OrdinalIgnoreCase) && payment.Payment.Unallocated > 0;
+    public bool CanCancel => CanMutate && Selected is { } payment && !_pending.ContainsKey(payment.Guid) && !string.Equals(payment.Status, "cancelled", StringComparison.OrdinalIgnoreCase);
+    public string EmptyTitle => string.IsNullOrWhiteSpace(SearchText) && string.IsNullOrWhiteSpace(StatusFilter) ? "Платежей нет" : "Ничего не найдено";
 
-    public Visibility ErrorVisibility =>
-        string.IsNullOrWhiteSpace(ErrorText) ? Visibility.Collapsed : Visibility.Visible;
+    public string EmptyMessage
+    {
+        get
+        {
+            if (!string.IsNullOrWhiteSpace(SearchText) || !string.IsNullOrWhiteSpace(StatusFilter))
+            {
+                return "Снимите фильтр или измените поиск.";
+            }
 
-    public bool CanAdd => AppSession.Current.HasActor;
-
-    public string EmptyTitle => string.IsNullOrWhiteSpace(SearchText)
-        ? "Платежей нет"
-        : "Ничего не найдено";
-
-    public string EmptyMessage => string.IsNullOrWhiteSpace(SearchText)
-        ? "Добавьте первый платёж от имени записывающей карточки."
-        : "Измените поиск или создайте платёж вручную.";
-
-    public PaymentsViewModel(LocalPaymentService? payments = null) {
-        _payments = payments ?? LocalPaymentService.Current;
+            return AppSession.Current.HasActor
+                ? "Внесите приход или расход. Разнести деньги по начислениям — отдельное действие."
+                : "Сначала выберите в настройках карточку «Я в этой базе».";
+        }
     }
 
-    public Task LoadAsync() => LoadCoreAsync();
-
-    /// <summary>
-    /// Create, delete and load share one token source, so starting any of them cancels whichever is
-    /// still running.
-    /// </summary>
-    [System.Diagnostics.CodeAnalysis.SuppressMessage("Maintainability", "CA1508", Justification = "Canceled load callers race cancellation state")]
-    public async Task CreateAsync(
-        string title,
-        decimal amount,
-        DateOnly? date,
-        string? payerGuid,
-        string? note) {
-        await _loadCancellation.CancelAsync();
+    public async Task LoadAsync()
+    {
+        // Cancelling the previous load first means only the newest LoadAsync may touch _all,
+        // _pending and the busy flag, so overlapping reloads cannot interleave.
+        _loadCancellation.Cancel();
         _loadCancellation.Dispose();
         _loadCancellation = new CancellationTokenSource();
         var token = _loadCancellation.Token;
-
+        // The workspace generation is captured so a load that ends after the user has switched
+        // database files drops its results instead of showing another file's payments.
+        var generation = LocalWorkspace.Current.Generation;
+        var path = LocalWorkspace.Current.FilePath;
         IsBusy = true;
         ErrorText = null;
-        try {
-            // The actor is refreshed before RequireActor reads it, so a person chosen in settings
-            // since the last load is used.
+        try
+        {
             await AppSession.Current.RefreshActorAsync(token);
-            await _payments.CreateAsync(
-                new PaymentModel { Title = title, Amount = amount, PaymentDate = date, PayerGuid = payerGuid, Note = note },
-                RequireActor(),
-                LocalWorkspace.Current.FilePath,
-                token);
-            // After a successful write the list is reread from the service rather than patched
-            // locally, so allocation, status and names come from stored data.
-            var loaded = await _payments.ListAsync(token);
-            if (token.IsCancellationRequested) {
-                return;
-            }
-
+            // Pending labels are read before rows are built because ToRow reads _pending to pick
+            // each StatusLabel.
+            var pending = await DatabaseWork.RunAsync(t => FinanceCommandStore.PendingLabelsAsync(path, "payment", t), token);
+            // Select is lazy, so ToRow runs inside AddRange below, after _pending has been
+            // replaced, and each row sees this load's pending labels.
+            var rows = (await _finance.ListPaymentsAsync(token)).Select(ToRow);
+            // The check comes after all awaits and before any mutation, so a stale load leaves the
+            // visible list untouched.
+            if (token.IsCancellationRequested || generation != LocalWorkspace.Current.Generation) return;
             _all.Clear();
-            _all.AddRange(loaded.Select(ToRow));
+            _pending = pending;
+            _all.AddRange(rows);
             ApplyFilter();
-        } catch (OperationCanceledException) {
-        } catch (Exception ex) {
-            ErrorText = ex.Message;
-            // Unlike a failed load, a failed create or delete keeps the previous rows visible;
-            // StatusText is overwritten by the next ApplyFilter.
-            StatusText = "Платёж не записан";
-        } finally {
-            if (token == _loadCancellation.Token) { IsBusy = false; }
-            OnPropertyChanged(nameof(ErrorVisibility));
-            OnPropertyChanged(nameof(CanAdd));
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception error)
+        {
+            // A failure from a superseded load is dropped for the same reason, so it cannot
+            // overwrite the state of the newer load.
+            if (token.IsCancellationRequested || generation != LocalWorkspace.Current.Generation) return;
+            ErrorText = error.Message;
+            StatusText = "Не удалось прочитать платежи";
+            _all.Clear();
+            ApplyFilter();
+        }
+        finally
+        {
+            // Only the load that is still current clears IsBusy; a cancelled one leaves it to the
+            // newer load, which would otherwise be shown as idle too early.
+            if (!token.IsCancellationRequested && generation == LocalWorkspace.Current.Generation)
+            {
+                IsBusy = false;
+                NotifyCommands();
+            }
         }
     }
 
     public void Cancel() => _loadCancellation.Cancel();
 
-    public async Task DeleteAsync(string paymentGuid) {
-        // Rejected before cancelling the current load, so an empty selection leaves the running
-        // operation untouched.
-        if (string.IsNullOrWhiteSpace(paymentGuid)) {
-            throw new InvalidOperationException("Не выбран платёж для удаления.");
-        }
+    private string? _preferredGuid;
 
-        await _loadCancellation.CancelAsync();
-        _loadCancellation.Dispose();
-        _loadCancellation = new CancellationTokenSource();
-        var token = _loadCancellation.Token;
+    /// <summary>
+    /// Blank ids are ignored. Clearing the search makes the row findable; setting SearchText
+    /// already re-filters through OnSearchTextChanged, so ApplyFilter runs directly only when the
+    /// text was already empty.
+    /// </summary>
+    public void SelectByGuid(string guid)
+    {
+        if (string.IsNullOrWhiteSpace(guid)) return;
+        _preferredGuid = guid;
+        if (SearchText.Length > 0) SearchText = "";
+        else ApplyFilter();
+    }
+    public Task<IReadOnlyList<Person>> PeopleAsync() => LocalPersonService.Current.ListAsync();
+    public Task<IReadOnlyList<Charge>> ChargesAsync() => _finance.ListChargesAsync();
+    public Task<IReadOnlyList<Allocation>> AllocationsAsync(string paymentGuid) => _finance.ListAllocationsAsync(paymentGuid);
+    public Task<IReadOnlyList<string>> OurFirmGuidsAsync() => _finance.ListOurFirmGuidsAsync();
 
+    /// <summary>
+    /// Busy is released before the reload because LoadAsync sets and clears it itself. If the save
+    /// throws, the exception propagates and no reload happens.
+    /// </summary>
+    public async Task SaveAsync(PaymentDraft draft, bool isNew)
+    {
+        if (IsBusy) return;
         IsBusy = true;
-        ErrorText = null;
-        try {
-            await AppSession.Current.RefreshActorAsync(token);
-            await _payments.DeleteAsync(paymentGuid, RequireActor(), LocalWorkspace.Current.FilePath, token);
-            var loaded = await _payments.ListAsync(token);
-            if (token.IsCancellationRequested) {
-                return;
-            }
-
-            _all.Clear();
-            _all.AddRange(loaded.Select(ToRow));
-            ApplyFilter();
-        } catch (OperationCanceledException) {
-        } catch (Exception ex) {
-            ErrorText = ex.Message;
-            StatusText = "Платёж не удалён";
-        } finally {
-            if (token == _loadCancellation.Token) { IsBusy = false; }
-            OnPropertyChanged(nameof(ErrorVisibility));
-            OnPropertyChanged(nameof(CanAdd));
+        NotifyCommands();
+        try
+        {
+            var payment = await _finance.SavePaymentAsync(draft, RequireActor(), LocalWorkspace.Current.FilePath, isNew);
+            _preferredGuid = payment.Guid;
         }
+        finally
+        {
+            IsBusy = false;
+            NotifyCommands();
+        }
+        await LoadAsync();
     }
 
-    private async Task LoadCoreAsync() {
-        await _loadCancellation.CancelAsync();
-        _loadCancellation.Dispose();
-        _loadCancellation = new CancellationTokenSource();
-        var token = _loadCancellation.Token;
+    public Task PostAsync(string guid) => RunMutationAsync(() => _finance.PostPaymentAsync(guid, RequireActor(), LocalWorkspace.Current.FilePath));
+    public Task CancelPaymentAsync(string guid) => RunMutationAsync(() => _finance.CancelPaymentAsync(guid, RequireActor(), LocalWorkspace.Current.FilePath));
+    public Task AllocateAsync(string paymentGuid, string chargeGuid, long sum) => RunMutationAsync(() => _finance.AllocateAsync(paymentGuid, chargeGuid, sum, null, RequireActor(), LocalWorkspace.Current.FilePath));
+    public Task ReleaseAsync(string paymentGuid, string chargeGuid) => RunMutationAsync(() => _finance.ReleaseAsync(paymentGuid, chargeGuid, RequireActor(), LocalWorkspace.Current.FilePath));
 
+    /// <summary>
+    /// Repeated calls while busy return silently. The returned payment's guid is kept so the reload
+    /// reselects it.
+    /// </summary>
+    private async Task RunMutationAsync(Func<Task<Payment>> action)
+    {
+        if (IsBusy) return;
         IsBusy = true;
-        ErrorText = null;
-        try {
-            await AppSession.Current.RefreshActorAsync(token);
-            var loaded = await _payments.ListAsync(token);
-            if (token.IsCancellationRequested) {
-                return;
-            }
-
-            _all.Clear();
-            _all.AddRange(loaded.Select(ToRow));
-            ApplyFilter();
-        } catch (OperationCanceledException) {
-        } catch (Exception ex) {
-            ErrorText = ex.Message;
-            StatusText = "Не удалось прочитать платежи";
-            // A failed read empties the list so rows from an earlier workspace or session are not
-            // shown as current.
-            _all.Clear();
-            ApplyFilter();
-        } finally {
-            if (token == _loadCancellation.Token) { IsBusy = false; }
-            OnPropertyChanged(nameof(ErrorVisibility));
-            OnPropertyChanged(nameof(CanAdd));
+        NotifyCommands();
+        try { _preferredGuid = (await action()).Guid; }
+        finally
+        {
+            IsBusy = false;
+            NotifyCommands();
         }
+        await LoadAsync();
     }
 
-    [System.Diagnostics.CodeAnalysis.SuppressMessage("Maintainability", "CA1508", Justification = "WinUI Visibility is a dependency-property struct")]
-    private void ApplyFilter() {
+    /// <summary>
+    /// Throws the user-facing FinanceWriteException when no "me" card is chosen in settings, so
+    /// every write stops before touching the store.
+    /// </summary>
+    private static string RequireActor() => AppSession.Current.CurrentPersonGuid ?? throw new FinanceWriteException("Сначала выберите «Я в этой базе» в настройках.");
+
+    private void ApplyFilter()
+    {
         var query = SearchText.Trim();
-        IEnumerable<PaymentRow> filtered = _all;
-        if (query.Length > 0) {
-            filtered = filtered.Where(row =>
-                row.SearchText.Contains(query, StringComparison.CurrentCultureIgnoreCase));
-        }
-
-        var rows = filtered.ToList();
+        IEnumerable<PaymentRow> rows = _all;
+        if (!string.IsNullOrWhiteSpace(StatusFilter)) rows = rows.Where(item => string.Equals(item.Status, StatusFilter, StringComparison.OrdinalIgnoreCase));
+        if (query.Length > 0) rows = rows.Where(item => item.SearchText.Contains(query, StringComparison.CurrentCultureIgnoreCase));
+        // A pending preferred guid wins over the current selection and is used once. If the row is
+        // filtered out, the first visible row is selected, and none when the list is empty.
+        var selectedId = _preferredGuid ?? Selected?.Guid;
+        _preferredGuid = null;
         Items.Clear();
-        foreach (var row in rows) {
-            Items.Add(row);
-        }
-
-        // As on the inbox screen, the count is of all loaded payments rather than of filtered
-        // matches.
-        StatusText = Items.Count == 0 && string.IsNullOrWhiteSpace(SearchText) && string.IsNullOrWhiteSpace(ErrorText)
-            ? "Платежей пока нет"
-            : string.IsNullOrWhiteSpace(ErrorText)
-                ? $"{_all.Count} платежей"
-                : "Не удалось прочитать платежи";
+        foreach (var item in rows) Items.Add(item);
+        Selected = selectedId is null ? Items.FirstOrDefault() : Items.FirstOrDefault(item => string.Equals(item.Guid, selectedId, StringComparison.OrdinalIgnoreCase)) ?? Items.FirstOrDefault();
+        StatusText = _all.Count == 0 ? "Платежей пока нет" : $"{Items.Count} из {_all.Count}";
+        // A missing actor overrides the count text so the user sees why write actions are
+        // disabled.
+        if (!AppSession.Current.HasActor) StatusText = "Выберите «Я в этой базе» в настройках, чтобы вносить платежи.";
+        // The empty placeholder stays hidden while an error is shown, so only the error panel
+        // appears.
         EmptyVisibility = Items.Count == 0 && string.IsNullOrWhiteSpace(ErrorText) ? Visibility.Visible : Visibility.Collapsed;
         ListVisibility = Items.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        NotifyCommands();
+    }
+
+    /// <summary>
+    /// Raises change notifications for every derived property; none of them notify on their own, so
+    /// callers must invoke this after changing IsBusy, Selected or the list.
+    /// </summary>
+    private void NotifyCommands()
+    {
         OnPropertyChanged(nameof(EmptyVisibility));
         OnPropertyChanged(nameof(ListVisibility));
         OnPropertyChanged(nameof(EmptyTitle));
         OnPropertyChanged(nameof(EmptyMessage));
+        OnPropertyChanged(nameof(ErrorVisibility));
+        OnPropertyChanged(nameof(CanMutate));
+        OnPropertyChanged(nameof(CanEdit));
+        OnPropertyChanged(nameof(CanPost));
+        OnPropertyChanged(nameof(CanAllocate));
+        OnPropertyChanged(nameof(CanCancel));
     }
 
-    private static string RequireActor()
-        => AppSession.Current.CurrentPersonGuid
-            ?? throw new InvalidOperationException("Сначала выберите «Я в этой базе» в настройках — карточку человека, от имени которой идут записи.");
-
-    private PaymentRow ToRow(Payment payment) {
-        // Falls back from name to guid to a fixed label, so the row and its search text never hold
-        // a null payer; the payee falls back the same way.
-        var payer = payment.PayerName ?? payment.PayerGuid ?? "Плательщик не задан";
-        var payee = payment.PayeeName ?? payment.PayeeGuid ?? "Нет повода";
-        return new PaymentRow {
-            Guid = payment.Guid,
-            Title = payment.Title,
-            PayerName = payer,
-            PayerAvatarUrl = ClientAvatar.AbsoluteUri(payment.PayerAvatarUrl),
-            PayeeName = payee,
-            SumLabel = FormatMoney(payment.Amount),
-            AllocatedLabel = payment.AllocatedAmount is null ? "распределение не задано" : FormatMoney(payment.AllocatedAmount.Value),
-            Status = payment.Status,
-            StatusLabel = StatusLabel(payment.Status),
-            DateLabel = DateLabel(payment.PaymentDate),
-            Payment = payment,
-            SearchText = string.Join(' ', payment.Title, payer, payee, payment.Status, payment.PaymentDate?.ToString("yyyy-MM-dd"), payment.Amount.ToString(System.Globalization.CultureInfo.InvariantCulture)),
+    private PaymentRow ToRow(Payment item)
+    {
+        var payee = item.Payee();
+        var row = new PaymentRow
+        {
+            Guid = item.Guid,
+            Title = item.Title,
+            PayerName = item.PayerName,
+            PayerAvatarUrl = item.Payer?.AvatarUrl,
+            PayeeName = payee?.DisplayName ?? "—",
+            SumLabel = item.SumLabel,
+            AllocatedLabel = item.AllocatedLabel,
+            Status = item.Status,
+            StatusLabel = _pending.TryGetValue(item.Guid, out var label) ? label : $"{item.StatusLabel} · {item.AllocationState}",
+            DateLabel = item.DateLabel,
+            SearchText = $"{item.Title} {item.Number} {item.PayerName} {payee?.DisplayName} {item.Details} {item.StatusLabel}",
+            Payment = item
         };
+        return row;
     }
 
     /// <summary>
-    /// Always Russian grouping and comma decimals whatever the UI culture, e.g. 1234.5 gives "1
-    /// 234,50 ₽" with a non-breaking space as group separator.
+    /// The Can* flags depend on the selected row, so buttons refresh on every selection change.
     /// </summary>
-    private static string FormatMoney(decimal value)
-        => value.ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")) + " ₽";
-
-    /// <summary>
-    /// Any status outside the three known codes, including an empty one, is shown as not allocated.
-    /// </summary>
-    private static string StatusLabel(string value) => value switch {
-        "allocated" => "Распределён",
-        "returned" => "Возврат",
-        "written_off" => "Списан",
-        _ => "Не распределён",
-    };
-
-    private static string DateLabel(DateOnly? value) => value?.ToString("dd.MM.yyyy") ?? "дата не задана";
-
+    partial void OnSelectedChanged(PaymentRow? value) => NotifyCommands();
     partial void OnSearchTextChanged(string value) => ApplyFilter();
+    partial void OnStatusFilterChanged(string value) => ApplyFilter();
 }
