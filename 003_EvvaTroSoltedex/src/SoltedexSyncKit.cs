@@ -124,11 +124,11 @@ public static class SoltedexSyncKit
         foreach (var resource in SyncResourcesCatalog.PullOrder)
         {
             onProgress?.Invoke(new SyncProgress(SyncStage.Pull, $"Читаем {SyncResourcesCatalog.Title(resource)}…"));
-            // A new PullEngine is created per resource with batches of 100; resources follow
-            // PullOrder so parents arrive before rows that refer to them.
+            // A new PullEngine is created per resource with pages of DefaultPageLimit; resources
+            // follow PullOrder so parents arrive before rows that refer to them.
             PullSummary summary = await new PullEngine(client, connection).PullAsync(
                 resource,
-                100,
+                SyncHttpClient.DefaultPageLimit,
                 null,
                 (int pages, int items) => onProgress?.Invoke(new SyncProgress(SyncStage.Pull, $"Читаем {SyncResourcesCatalog.Title(resource)}: страниц {pages}, записей {items}…")),
                 cancellationToken).ConfigureAwait(false);
