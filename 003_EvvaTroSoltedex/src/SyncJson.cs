@@ -131,7 +131,7 @@ internal static class SyncJson
         JsonValueKind.Number when value.TryGetDouble(out double d) => d,
         JsonValueKind.True => true,
         JsonValueKind.False => false,
-        JsonValueKind.Null or JsonValueKind.Undefined => (object?)null,
+        JsonValueKind.Null or JsonValueKind.Undefined => null,
         JsonValueKind.Array => value.EnumerateArray().Select(Box).ToList(),
         JsonValueKind.Object => ToDictionary(value),
         _ => value.GetRawText(),

@@ -166,7 +166,7 @@ public sealed class SoltedexStandIn
         var last = page.Count > 0 ? Usn(page[^1]) : after;
         return Json(200, new JsonObject
         {
-            ["items"] = new JsonArray(page.Select(record => (JsonNode)record.DeepClone()).ToArray()),
+            ["items"] = new JsonArray(page.Select(record => record.DeepClone()).ToArray()),
             ["next_cursor"] = "u:" + last,
             ["has_more"] = newer.Count > page.Count,
         });

@@ -88,7 +88,7 @@ public sealed partial class AssignmentsPage : Page, AssignmentsViewModelHost
 
     private void Scope_SelectionChanged(SelectorBar sender, SelectorBarSelectionChangedEventArgs args)
     {
-        Vm.ScopeCode = (sender.SelectedItem as SelectorBarItem)?.Tag as string ?? "toMe";
+        Vm.ScopeCode = sender.SelectedItem?.Tag as string ?? "toMe";
     }
 
     private void Status_SelectionChanged(object sender, SelectionChangedEventArgs e)

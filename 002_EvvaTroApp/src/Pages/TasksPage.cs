@@ -102,7 +102,7 @@ public sealed partial class TasksPage : Page
 
     private void Bucket_SelectionChanged(SelectorBar sender, SelectorBarSelectionChangedEventArgs args)
     {
-        var tag = (sender.SelectedItem as SelectorBarItem)?.Tag as string;
+        var tag = sender.SelectedItem?.Tag as string;
         // The "all" item clears the bucket code, and any other tag is passed through as is.
         Vm.BucketCode = string.Equals(tag, "all", StringComparison.OrdinalIgnoreCase) ? null : tag;
     }

@@ -184,7 +184,7 @@ public sealed class LocalCaseService
     public Task<IReadOnlyList<(CaseEvent Event, string? CaseNumber)>> ListDatedEventsAsync(CancellationToken cancellationToken = default) =>
         LocalRows.ReadAsync<IReadOnlyList<(CaseEvent, string?)>>(Path, async (connection, token) =>
             await LocalRows.QueryAsync(connection, null, EventSql + " AND e.eventDate IS NOT NULL ORDER BY e.eventDate;",
-                row => (ReadEvent(row), (string?)(row.Text("caseNumber") ?? row.Text("caseTitle"))), token), cancellationToken);
+                row => (ReadEvent(row), row.Text("caseNumber") ?? row.Text("caseTitle")), token), cancellationToken);
 
     private const string EventSql = """
         SELECT e.guid, e.caseGuid, e.eventCode, e.eventDate, e.notes, e.isPlanned, e.actualDate, e.outcomeCode, e.sourceType, e.sourceUrl,
