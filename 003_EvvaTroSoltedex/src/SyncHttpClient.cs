@@ -80,8 +80,8 @@ public sealed class SyncHttpClient
             }
             catch (SyncException ex) when (!ex.IsRetryable)
             {
-                // A non-retryable failure of the refresh grant drops the refresh token, so the next attempt
-                // goes through the credentials and a rejected token is not sent again.
+                // A non-retryable failure of the refresh grant drops the refresh token, so the next
+                // attempt goes through the credentials and a rejected token is not sent again.
                 _tokens.RefreshToken = null;
             }
         }
