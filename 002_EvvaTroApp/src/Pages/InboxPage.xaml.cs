@@ -137,7 +137,7 @@ namespace EvvaTro.App.Pages
                 return;
             }
 
-            await ConfirmAsync(item, "custom");
+            await ConfirmAsync(item, string.IsNullOrWhiteSpace(box.Text) ? "custom" : box.Text.Trim());
         }
 
         private void OpenCase_Click(object sender, RoutedEventArgs e)
